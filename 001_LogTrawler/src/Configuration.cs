@@ -104,9 +104,9 @@ public sealed class FileSourceSettings
     public string TimeFormat { get; set; } = "";
     /// <summary>CSV only: how the columns are separated. Empty for the default; one character, or "tab" for tab-separated.</summary>
     public string Delimiter { get; set; } = "";
-    /// <summary>TextLog only: how a new entry starts.</summary>
+    /// <summary>Generic only: how a new entry starts.</summary>
     public string LineStartRegex { get; set; } = "";
-    /// <summary>TextLog only: how long to wait for an entry's later lines before it is saved anyway.</summary>
+    /// <summary>Generic only: how long to wait for an entry's later lines before it is saved anyway.</summary>
     public int IdleFlushSeconds { get; set; } = 5;
     /// <summary>Whose time the times in the file are: false (the default) is the time on the computer the file came from, true is already UTC.</summary>
     public bool AssumeUtc { get; set; }
@@ -335,7 +335,7 @@ public static class ConfigValidator
                     if (source.Files.Paths.Count == 0 || source.Files.Paths.All(string.IsNullOrWhiteSpace))
                         errors.Add($"'{label}' has no file path.");
                     if (source.Files.IdleFlushSeconds < 1) errors.Add($"'{label}': the idle flush time must be at least 1 second.");
-                    if (source.Files.Format == FileFormat.TextLog && !string.IsNullOrWhiteSpace(source.Files.LineStartRegex))
+                    if (source.Files.Format == FileFormat.Generic && !string.IsNullOrWhiteSpace(source.Files.LineStartRegex))
                     {
                         try { _ = new System.Text.RegularExpressions.Regex(source.Files.LineStartRegex); }
                         catch (ArgumentException) { errors.Add($"'{label}': the line-start pattern is not a valid regular expression."); }

@@ -70,7 +70,7 @@ public sealed class CollectionEngine
     };
 
     //Unlicensed: nothing is polled.
-    public async Task<bool> RunIfLicensedAsync(LogTrawlerConfig config, bool licensed, bool force, CancellationToken ct, IReadOnlySet<string>? forceOnly = null)
+    public async Task<bool> RunIfLicensedAsync(LogTrawlerConfig config, bool licensed, bool force, CancellationToken ct, ISet<string>? forceOnly = null)
     {
         if (!licensed)
             return false;
@@ -81,7 +81,7 @@ public sealed class CollectionEngine
 
     //Sources are polled independently and in parallel: one slow or down source
     //never stands between the others and their schedule.
-    public async Task RunDueAsync(LogTrawlerConfig config, bool force, CancellationToken ct, IReadOnlySet<string>? forceOnly = null)
+    public async Task RunDueAsync(LogTrawlerConfig config, bool force, CancellationToken ct, ISet<string>? forceOnly = null)
     {
         var now = _clock();
         var due = new List<SourceConfig>();

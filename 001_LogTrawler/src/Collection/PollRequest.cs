@@ -3,13 +3,13 @@ using System.Text.Json;
 namespace LogTrawler.Collection;
 
 //The service's poll channel: a marker file holding which sources to poll.
-public sealed record PollRequest(IReadOnlySet<string>? SourceIds)
+public sealed record PollRequest(ISet<string>? SourceIds)
 {
     private static readonly JsonSerializerOptions Json = new() { WriteIndented = false };
 
     //All sources - also the fallback for anything that cannot be read back
     //as a request.
-    public static PollRequest Everything { get; } = new((IReadOnlySet<string>?)null);
+    public static PollRequest Everything { get; } = new((ISet<string>?)null);
 
     //Null is every source.
     public bool All => SourceIds is null;

@@ -1,8 +1,6 @@
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using LogTrawler.Sources;
-using LogTrawler.Sources.ComputerHealth;
-using LogTrawler.Storage;
 
 namespace LogTrawler.Collection;
 

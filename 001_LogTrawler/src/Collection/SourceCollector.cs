@@ -52,8 +52,8 @@ public sealed class SourceCollector
                 // The cut-off is recomputed each batch from the injected clock and works in whole
                 // days. A retentionDays of zero or less still keeps one day. With the clock at
                 // 2:00 on day 10 and retentionDays 3, anything dated day 7 or later is kept.
-                var cutoff = DateOnly.FromDateTime(_clock()).AddDays(-Math.Max(1, retentionDays));
-                var fresh = batch.Records.Where(r => DateOnly.FromDateTime(r.TimeUtc) >= cutoff).ToList();
+                var cutoff = _clock().Date.AddDays(-Math.Max(1, retentionDays));
+                var fresh = batch.Records.Where(r => r.TimeUtc.Date >= cutoff).ToList();
                 // Read counts every record the backend returned. Skipped counts those dated before
                 // the cut-off, so read minus skipped is what was offered to the store.
                 read += batch.Records.Count;

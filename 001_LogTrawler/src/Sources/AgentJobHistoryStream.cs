@@ -106,6 +106,6 @@ internal sealed class AgentJobHistoryStream : SqlStream {
                      $"started={(started is { } s ? s.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) : "?")}; duration={duration:hh\\:mm\\:ss}; " +
                      $"sql_message_id={errorId}; sql_severity={r.Int("sql_severity")}; server={r.Str("server")}; message={message}";
         // Success steps carry sql_message_id 0, which is passed on as no message id.
-        return ctx.Record("AgentJobHistory", tsUtc, level, body, raw, nativeKeyword: "job|" + r.Long("instance_id"), provider: job, messageId: errorId > 0 ? errorId : null);
+        return ctx.Record("AgentJobHistory", tsUtc, level, body, raw, keyPart: "job|" + r.Long("instance_id"), channel: job, eventId: errorId > 0 ? errorId : null);
     }
 }

@@ -1,6 +1,4 @@
 using System.Text.RegularExpressions;
-using LogTrawler.Common;
-using LogTrawler.Settings;
 
 namespace LogTrawler.Sources;
 
@@ -72,7 +70,7 @@ internal sealed class AuditFilesStream : BlockFileStream
             return rows.Select(r => r.Str("audit_file_path")).Where(f => !string.IsNullOrEmpty(f) && rx.IsMatch(f!))
                 .OrderBy(f => f!, StringComparer.OrdinalIgnoreCase).LastOrDefault();
         }
-        catch (SourceException ex) when (ex.Kind == SourceErrorKind.NotInstalled || ex.Kind == SourceErrorKind.Disabled || ex.Kind == SourceErrorKind.PermissionDenied) { return null; }
+        catch (SourceException ex) when (ex.Kind == SourceErrorKind.NotFound || ex.Kind == SourceErrorKind.AccessDenied) { return null; }
     }
 
     /// <summary>

@@ -104,7 +104,7 @@ internal sealed class BackupHistoryStream : SqlStream {
         string raw = $"backup_set_id={r.Long("backup_set_id")}; database={db}; type={r.Str("type")}; started={started:yyyy-MM-dd HH:mm:ss}; finished={finished:yyyy-MM-dd HH:mm:ss}; " +
                      $"size={r.Long("backup_size")}; compressed={r.Long("compressed_backup_size")}; copy_only={copyOnly}; damaged={damaged}; checksum={r.Bool("has_backup_checksums")}; " +
                      $"recovery_model={r.Str("recovery_model")}; user={r.Str("user_name")}; server={r.Str("server_name")}; paths={paths}";
-        return ctx.Record("BackupHistory", tsUtc, damaged ? LogSeverity.Warning : LogSeverity.Information, body, raw, nativeKeyword: "backup|" + r.Long("backup_set_id"), provider: db);
+        return ctx.Record("BackupHistory", tsUtc, damaged ? LogSeverity.Warning : LogSeverity.Information, body, raw, keyPart: "backup|" + r.Long("backup_set_id"), channel: db);
     }
 
     internal static LogRecord? MapRestore(SqlStreamContext ctx, SqlRow r, DateTime? sinceUtc) {
@@ -118,6 +118,6 @@ internal sealed class BackupHistoryStream : SqlStream {
         string body = $"Restore ({type}) into database '{dest}'" + (string.IsNullOrEmpty(source) ? "" : " from a backup of '" + source + "'") + (r.Bool("replace_used") ? ", WITH REPLACE" : "") + (r.Time("stop_at") is { } stop ? $", stopped at {stop:yyyy-MM-dd HH:mm:ss}" : "") + (string.IsNullOrEmpty(r.Str("user_name")) ? "" : ", by " + r.Str("user_name"));
         string raw = $"restore_history_id={r.Long("restore_history_id")}; destination={dest}; source={source}; backup_set_id={r.Long("backup_set_id")}; restore_type={r.Str("restore_type")}; " +
                      $"replace={r.Bool("replace_used")}; recovery={r.Bool("recovery")}; restart={r.Bool("restart")}; backup_finished={r.Time("backup_finish_date"):yyyy-MM-dd HH:mm:ss}; user={r.Str("user_name")}";
-        return ctx.Record("BackupHistory", tsUtc, LogSeverity.Information, body, raw, nativeKeyword: "restore|" + r.Long("restore_history_id"), provider: dest);
+        return ctx.Record("BackupHistory", tsUtc, LogSeverity.Information, body, raw, keyPart: "restore|" + r.Long("restore_history_id"), channel: dest);
     }
 }

@@ -73,4 +73,7 @@ internal abstract class BlockFileStream : SqlStream
         var cut = path!.LastIndexOfAny(['\\', '/']);
         return cut <= 0 ? null : path[..cut];
     }
+
+    public override Task<SqlStreamResult> ReadAsync(SqlStreamContext ctx, string? checkpointJson, int max, CancellationToken ct)
+        => throw new NotImplementedException();
 }

@@ -44,6 +44,6 @@ internal sealed class DatabaseMailStream : SqlStream {
         string body = "Database Mail " + (level == LogSeverity.Warning ? "warning" : "error") + (mailItem is > 0 ? $" (mail item {mailItem})" : "") + ": " + desc;
         string raw = $"log_id={r.Long("log_id")}; event_type={eventType}; log_date={ts:yyyy-MM-dd HH:mm:ss}; process_id={r.Long("process_id")}; mailitem_id={mailItem}; account_id={r.Long("account_id")}; description={desc}";
         // A row with no log_date is stamped with the current time.
-        return ctx.Record("DatabaseMail", ts.HasValue ? ctx.Info.ToUtc(ts.Value) : ctx.NowUtc, level, body, raw, nativeKeyword: "mail|" + r.Long("log_id"));
+        return ctx.Record("DatabaseMail", ts.HasValue ? ctx.Info.ToUtc(ts.Value) : ctx.NowUtc, level, body, raw, keyPart: "mail|" + r.Long("log_id"));
     }
 }

@@ -1,6 +1,4 @@
 using System.Text.RegularExpressions;
-using LogTrawler.Common;
-using LogTrawler.Settings;
 
 namespace LogTrawler.Sources;
 
@@ -36,6 +34,9 @@ ORDER BY t.EventSequence";
     public override TimeSpan MinInterval => SlowStreamInterval;
 
     public override string RequiredPermission(SqlServerInfo info) => "ALTER TRACE on the server (sys.traces and sys.fn_trace_gettable)";
+
+    public override Task<SqlStreamResult> ReadAsync(SqlStreamContext ctx, string? checkpointJson, int max, CancellationToken ct)
+        => throw new NotImplementedException();
 
     private sealed record FileRead(long Seq, bool More);
     /// <summary>

@@ -1,6 +1,4 @@
 using System.Text.Json;
-using LogTrawler.Common;
-using LogTrawler.Settings;
 
 namespace LogTrawler.Sources;
 

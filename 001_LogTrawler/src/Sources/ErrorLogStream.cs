@@ -258,7 +258,7 @@ internal sealed partial class ErrorLogStream : SqlStream
             _enumUnavailable = true;
             return null;
         }
-        catch (SourceException e) when (e.Kind is SourceErrorKind.MissingPermission or SourceErrorKind.NotFound or SourceErrorKind.QueryFailed)
+        catch (SourceException e) when (e.Kind is SourceErrorKind.AccessDenied or SourceErrorKind.NotFound or SourceErrorKind.Other)
         {
             _enumUnavailable = true;
             return null;
@@ -338,7 +338,7 @@ internal sealed partial class ErrorLogStream : SqlStream
         string? cur = null;
         // The file position rides on the last row's cursor, so the next read starts after it.
         if (last is not null) cur = Ser(new ErrorLogCheckpoint { T = last.Time.Ticks, N = last.Ord, H = last.Hash, Carry = carry, Sp = cp.Sp, F = tail.State });
-        else if (tail.State is { } s && (cp.F is null || cp.F.Off != s.Off || cp.F.Uid != s.Uid)) cur = Ser(cp.With(s));
+        else if (tail.State is { } s && (cp.F is null || cp.F.Off != s.Off || cp.F.Uid != s.Uid)) cur = Ser(cp.With(s, cp.Es, cp.Ed));
         return new(rows, cur, tail.More, $"Reading only the new lines of {file}.");
     }
 }

@@ -142,7 +142,7 @@ public static class FileFormatParsers
         var message = G("message") ?? G("msg") ?? FirstLine(entry);
         long? eventId = long.TryParse(G("eventid"), NumberStyles.Integer, CultureInfo.InvariantCulture, out var id) ? id : null;
         if (level == LogSeverity.Unknown) level = LogNormalizer.ParseGeneric(FirstLine(entry), assumeUtc).Level;
-        return new ParsedEntry(ts, level, WithRest(message, entry).TrimEnd(), eventId: eventId, host: G("channel"));
+        return new ParsedEntry(ts, level, WithRest(message, entry).TrimEnd(), EventId: eventId, Channel: G("channel"));
 
         string? G(string name) => m.Groups[name] is { Success: true } g ? g.Value : null;
     }
@@ -163,7 +163,7 @@ public static class FileFormatParsers
     {
         if (!string.IsNullOrWhiteSpace(configured))
         {
-            foreach (var path in configured.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+            foreach (var path in configured.Split(',').Select(p => p.Trim()).Where(p => p.Length > 0))
                 if (Text(Get(root, path)) is { } v && !string.IsNullOrWhiteSpace(v))
                     return v;
         }
@@ -198,7 +198,7 @@ public static class FileFormatParsers
             var exception = First(root, "", ExceptionNames);
             if (exception is { Length: > 0 } && !message.Contains(exception, StringComparison.Ordinal)) message += "\n" + exception;
 
-            return new ParsedEntry(ts, level, message, host: First(root, "", ChannelNames));
+            return new ParsedEntry(ts, level, message, Channel: First(root, "", ChannelNames));
         }
         catch (JsonException)
         {
@@ -269,12 +269,12 @@ public static class FileFormatParsers
             .Select(p => p.Value.Contains(' ') ? $"{p.Key}=\"{p.Value}\"" : $"{p.Key}={p.Value}"));
         var summary = message is null ? rest : rest.Length > 0 ? message + "  " + rest : message;
         var provider = Get("", new[] { "logger", "component", "providerName", "module", "caller" });
-        return new ParsedEntry(ts, level == LogSeverity.Unknown ? LogSeverity.Information : level, summary, host: provider);
+        return new ParsedEntry(ts, level == LogSeverity.Unknown ? LogSeverity.Information : level, summary, Channel: provider);
 
         // The value of the first configured key present, or of the first default key when none is configured.
         string? Get(string? configured, params string[] names)
         {
-            foreach (var name in string.IsNullOrWhiteSpace(configured) ? names : configured.Split(',', StringSplitOptions.TrimEntries))
+            foreach (var name in string.IsNullOrWhiteSpace(configured) ? names : configured.Split(',').Select(n => n.Trim()))
                 foreach (var pair in pairs)
                     if (pair.Key.Equals(name, StringComparison.OrdinalIgnoreCase))
                         return pair.Value;
@@ -282,7 +282,7 @@ public static class FileFormatParsers
         }
     }
 
-    internal static bool ListsColumn(string configured, string column) => configured.Split(',', StringSplitOptions.TrimEntries).Contains(column, StringComparer.OrdinalIgnoreCase);
+    internal static bool ListsColumn(string configured, string column) => configured.Split(',').Select(n => n.Trim()).Contains(column, StringComparer.OrdinalIgnoreCase);
 
     // ---------- CSV, with header detection ----------
 
@@ -362,7 +362,7 @@ public static class FileFormatParsers
         string? Pick(string configured, string[] names)
         {
             if (!string.IsNullOrWhiteSpace(configured))
-                return configured.Split(',', StringSplitOptions.TrimEntries).Select(Col).FirstOrDefault(v => v is not null);
+                return configured.Split(',').Select(n => n.Trim()).Select(Col).FirstOrDefault(v => v is not null);
             return names.Select(Col).FirstOrDefault(v => v is not null);
         }
 
@@ -442,8 +442,8 @@ public static class FileFormatParsers
             .Replace(":-", "").Trim();
         if (W3cValue(fields, values, "info") is { } info) message += " " + info;
         var level = action.Equals("DROP", StringComparison.OrdinalIgnoreCase) ? LogSeverity.Warning : LogSeverity.Information;
-        return new ParsedEntry(W3cTime(fields, values, assumeUtc), level, message, provider: "Windows Firewall",
-            eventId: null, host: V("protocol") == "-" ? null : V("protocol"));
+        return new ParsedEntry(W3cTime(fields, values, assumeUtc), level, message, Provider: "Windows Firewall",
+            EventId: null, Channel: V("protocol") == "-" ? null : V("protocol"));
     }
 
     // ---------- HTTP.sys error log (http.errlog) and HTTPERR ----------
@@ -466,8 +466,8 @@ public static class FileFormatParsers
         var level = substatus.StartsWith("Timer_", StringComparison.OrdinalIgnoreCase) ? LogSeverity.Information
             : int.TryParse(status, NumberStyles.None, CultureInfo.InvariantCulture, out var code) && code >= 500
                 ? LogSeverity.Error : LogSeverity.Warning;
-        return new ParsedEntry(W3cTime(fields, values, assumeUtc: true), level, message.ToString().Trim(), provider: "HTTP.sys",
-            eventId: null, host: substatus.Length > 0 ? substatus : null);
+        return new ParsedEntry(W3cTime(fields, values, assumeUtc: true), level, message.ToString().Trim(), Provider: "HTTP.sys",
+            EventId: null, Channel: substatus.Length > 0 ? substatus : null);
 
         string? Get(string name) => W3cValue(fields, values, name);
     }
@@ -553,8 +553,8 @@ public static class FileFormatParsers
         var app = m.Groups["app"].Success ? m.Groups["app"].Value : m.Groups["tag"].Value;
         var host = m.Groups["host"].Value;
         return new ParsedEntry(ts, severity, message.TrimEnd(),
-            provider: "syslog",
-            host: string.IsNullOrEmpty(app) || app == "-" ? host : host + "/" + app);
+            Provider: "syslog",
+            Channel: string.IsNullOrEmpty(app) || app == "-" ? host : host + "/" + app);
     }
 
     // ---------- Common access logs (NCSA, and IIS's exported variant) ----------
@@ -589,11 +589,11 @@ public static class FileFormatParsers
         var extra = m.Groups["extra"].Value.Trim();
         if (extra.Length > 0) message.Append("  ").Append(extra);
         string? agent = null;
-        var quoted = Regex.Matches(extra, "\"([^\"]*)\"").Select(q => q.Groups[1].Value).ToList();
+        var quoted = Regex.Matches(extra, "\"([^\"]*)\"").Cast<Match>().Select(q => q.Groups[1].Value).ToList();
         if (quoted.Count > 0 && quoted[0] is not "-") agent = quoted[0];
 
-        return new ParsedEntry(ts, level, message.ToString(), provider: "access log",
-            eventId: code > 0 ? code : null, host: agent);
+        return new ParsedEntry(ts, level, message.ToString(), Provider: "access log",
+            EventId: code > 0 ? code : null, Channel: agent);
     }
 
     /// <summary>A JSON access record flattened into a one-line request summary with a level taken from its status,
@@ -647,7 +647,7 @@ public static class FileFormatParsers
             ts = biasAt > 0 ? DateTime.SpecifyKind(local.AddMinutes(bias), DateTimeKind.Utc) : ParseTime(local.ToString("yyyy-MM-ddTHH:mm:ss.fffffff", CultureInfo.InvariantCulture), assumeUtc);
 
         var level = m.Groups["type"].Value switch { "3" => LogSeverity.Error, "2" => LogSeverity.Warning, _ => LogSeverity.Information };
-        return new ParsedEntry(ts, level, m.Groups["msg"].Value.TrimEnd(), provider: "CMTrace", eventId: null, host: m.Groups["comp"].Value);
+        return new ParsedEntry(ts, level, m.Groups["msg"].Value.TrimEnd(), Provider: "CMTrace", EventId: null, Channel: m.Groups["comp"].Value);
     }
 
     // ---------- SQL Server Reporting Services ----------
@@ -664,7 +664,7 @@ public static class FileFormatParsers
         if (!m.Success) return LogNormalizer.ParseGeneric(entry, assumeUtc);
         var level = m.Groups["lv"].Value switch { "e" => LogSeverity.Error, "w" => LogSeverity.Warning, "v" => LogSeverity.Trace, _ => LogSeverity.Information };
         return new ParsedEntry(ParseTime(m.Groups["time"].Value, assumeUtc, "MM/dd/yyyy-HH:mm:ss"), level,
-            WithRest(m.Groups["msg"].Value, entry), provider: "Reporting Services", host: m.Groups["component"].Value);
+            WithRest(m.Groups["msg"].Value, entry), Provider: "Reporting Services", Channel: m.Groups["component"].Value);
     }
 
     // ---------- SQL Server Analysis Services ----------
@@ -686,7 +686,7 @@ public static class FileFormatParsers
             long.TryParse(rawId[2..], NumberStyles.HexNumber, CultureInfo.InvariantCulture, out var h)) id = h;
         else if (long.TryParse(rawId, NumberStyles.Integer, CultureInfo.InvariantCulture, out var d)) id = d;
         return new ParsedEntry(ParseTime(m.Groups["time"].Value, assumeUtc), level, m.Groups["msg"].Value.Trim(),
-            provider: "Analysis Services", eventId: id, host: m.Groups["cat"].Success ? "category " + m.Groups["cat"].Value : null);
+            Provider: "Analysis Services", EventId: id, Channel: m.Groups["cat"].Success ? "category " + m.Groups["cat"].Value : null);
     }
 
     // ---------- SQL Server Setup bootstrap ----------
@@ -709,7 +709,7 @@ public static class FileFormatParsers
         var body = m.Groups["msg"].Value;
         var level = SetupError.IsMatch(body) && !body.Contains("error code: 0", StringComparison.OrdinalIgnoreCase) && !body.Contains("0 error", StringComparison.OrdinalIgnoreCase)
             ? LogSeverity.Error : SetupWarning.IsMatch(body) ? LogSeverity.Warning : LogSeverity.Information;
-        return new ParsedEntry(ParseTime(m.Groups["time"].Value, assumeUtc), level, msg, provider: "SQL Server Setup",
-            eventId: null, host: m.Groups["channel"].Value.Trim());
+        return new ParsedEntry(ParseTime(m.Groups["time"].Value, assumeUtc), level, msg, Provider: "SQL Server Setup",
+            EventId: null, Channel: m.Groups["channel"].Value.Trim());
     }
 }

@@ -81,7 +81,7 @@ public sealed class FileLogSource : ILogSource
         FileFormat.SqlSetupLog => FileFormatParsers.SetupLineStart,
         FileFormat.Pattern => FileFormatParsers.CompilePattern(s.Pattern),
         FileFormat.CmTrace => FileFormatParsers.CmTraceLineStart,
-        _ => s.Format == FileFormat.Legacy && !string.IsNullOrWhiteSpace(s.LineStartRegex)
+        _ => s.Format == FileFormat.Generic && !string.IsNullOrWhiteSpace(s.LineStartRegex)
             ? new Regex(s.LineStartRegex, RegexOptions.Compiled | RegexOptions.CultureInvariant,
                 TimeSpan.FromMilliseconds(250))
             : null,
@@ -692,7 +692,7 @@ public sealed class FileLogSource : ILogSource
     private static string Serialize(FileCheckpoint cp) => JsonSerializer.Serialize(cp, Json);
 
     private static string Hash(byte[] bytes) =>
-        Convert.ToHexString(SHA256.HashData(bytes)[..8]);
+        Convert.ToHexString(SHA256.HashData(bytes), 0, 8);
 
     /// <summary>BOM wins; else a BOM-free sniff of the first 128 bytes: nulls
     /// at most odd positions and none at even ones is UTF-16LE, the reverse is

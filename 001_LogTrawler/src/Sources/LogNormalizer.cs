@@ -7,7 +7,7 @@ using System.Text.RegularExpressions;
 namespace LogTrawler.Sources
 {
     /// <summary>One normalized log entry.</summary>
-    public readonly record struct ParsedEntry(
+    public record struct ParsedEntry(
         DateTime? TimeUtc,
         LogSeverity Level,
         string Message,

@@ -69,3 +69,46 @@ public enum SqlProbeState
     Unknown,
     Error,
 }
+
+/// <summary>One answer of <see cref="ILogSource.ReadAsync"/>.</summary>
+public sealed class SourceBatch
+{
+    public IReadOnlyList<LogRecord> Records { get; init; } = [];
+    /// <summary>Null when the position did not move.</summary>
+    public string? NextCheckpoint { get; init; }
+    public bool HasMore { get; init; }
+    public IReadOnlyList<string> Warnings { get; init; } = [];
+    public IReadOnlyList<StreamStatus> Streams { get; init; } = [];
+}
+
+public sealed record SourceTestResult(bool Ok, string Message);
+
+public sealed class SourceException : Exception
+{
+    public SourceException(SourceErrorKind kind, string message, Exception? inner = null) : base(message, inner) => Kind = kind;
+
+    public SourceErrorKind Kind { get; }
+}
+
+public sealed class SqlProbeResult
+{
+    public bool Connected { get; set; }
+    public string? Server { get; set; }
+    public string? Version { get; set; }
+    public string? Edition { get; set; }
+    public string? AgentText { get; set; }
+    public string? Failure { get; set; }
+    public SourceErrorKind? FailureKind { get; set; }
+    public bool Cancelled { get; set; }
+    public bool TimedOut { get; set; }
+    public List<SqlProbeStream> Streams { get; } = [];
+}
+
+public sealed record SqlProbeStream(SqlStreams Stream, SqlProbeState State, string Detail, string? Needed = null);
+
+/// <summary>Checkpoint of the id-cursor streams: the last id read (and a second table's, where there is one).</summary>
+public sealed class IdCheckpoint
+{
+    public long Id { get; set; }
+    public long Id2 { get; set; }
+}

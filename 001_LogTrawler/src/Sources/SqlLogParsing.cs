@@ -254,11 +254,11 @@ public static class SqlLogParsing
         var ts = LogNormalizer.ParseTimestamp(m.Groups["ts"].Value, assumeUtc);
 
         return new ParsedEntry(
-            Timestamp: ts,
+            TimeUtc: ts,
             Level: AgentLevelFromMark(mark),
             Message: m.Groups["msg"].Value.TrimEnd(),
             Provider: "SqlAgentLog",
             EventId: id,
-            Qualifier: null);
+            Channel: null);
     }
 }

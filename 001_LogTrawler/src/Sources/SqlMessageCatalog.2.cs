@@ -25,7 +25,7 @@ public sealed class SqlMessageCatalog
     /// and therefore explainable. Everything else carries ids that are not error numbers:
     /// process ids, SPIDs, increment counters.
     /// </summary>
-    public static readonly IReadOnlySet<string> MessageNumberProviders = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
+    public static readonly ISet<string> MessageNumberProviders = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
     {
         "ErrorLog", "SqlErrorLog", "AgentJobHistory", "SystemHealth", "AlwaysOnHealth",
     };

@@ -5,4 +5,4 @@ public sealed record SqlMessage(long Id, int Severity, string Text);
 
 /// <param name="Version">The SQL Server version the entry belongs to.</param>
 /// <param name="FromThisHost">Whether the version came from this host's own SQL Server install.</param>
-public sealed record SqlMessageHit(SqlMessage Message, string Version, bool FromThisHost);
+public sealed record SqlMessageHit(SqlMessage? Message, string Version, bool FromThisHost);

@@ -46,6 +46,6 @@ internal sealed class SsisLogStream : SqlStream {
                      $"starttime={ts:yyyy-MM-dd HH:mm:ss}; datacode={datacode}; message={message}";
         // A datacode of 0 is passed on as no message id; null datacode also stays null.
         return ctx.Record("SsisLog", ts.HasValue ? ctx.Info.ToUtc(ts.Value) : ctx.NowUtc, level, body.ToString(), raw,
-            nativeKeyword: "ssis|" + r.Long("id"), provider: source, messageId: datacode is 0 ? null : datacode);
+            keyPart: "ssis|" + r.Long("id"), channel: source, eventId: datacode is 0 ? null : datacode);
     }
 }

@@ -60,7 +60,7 @@ internal sealed class XeFileStream(bool alwaysOn) : BlockFileStream
         // The folder the session's event_file target is writing to; failing that, the
         // folder the error log lives in.
         var dir = DirectoryOf((await ctx.QueryAsync(new SqlQuery(PathQuery, PathSql,
-            SqlQuery.P(("session", _session)), maxRows: 0), ct)).FirstOrDefault()?.Str("file_name"))
+            SqlQuery.P(("session", _session)), MaxRows: 0), ct)).FirstOrDefault()?.Str("file_name"))
                   ?? DirectoryOf(ctx.Info.ErrorLogFileName);
         // Both lookups came back without a folder, so the stream is skipped rather than reading
         // with a bare file pattern.
