@@ -58,7 +58,7 @@ public sealed class SqlMessageCatalog
     internal string CatalogPath(string version)
     {
         // Only ASCII digits and dots survive, so a version string cannot add a path separator or
-        // climb out of the folder. "13.0.2170.2 (X64)" becomes "13.0.2170.2.64" after the trim; a
+        // climb out of the folder. "13.0.2170.2 (X64)" becomes "13.0.2170.264"; a
         // version with no digits at all shares "unknown.json".
         var name = new string(version.Where(c => char.IsAsciiDigit(c) || c == '.').ToArray()).Trim('.');
         return Path.Combine(_folder, (name.Length == 0 ? "unknown" : name) + ".json");
