@@ -74,6 +74,45 @@ internal abstract class BlockFileStream : SqlStream
         return cut <= 0 ? null : path[..cut];
     }
 
-    public override Task<SqlStreamResult> ReadAsync(SqlStreamContext ctx, string? checkpointJson, int max, CancellationToken ct)
-        => throw new NotImplementedException();
+    public override async Task<SqlStreamResult> ReadAsync(SqlStreamContext ctx, string? checkpointJson, int max, CancellationToken ct)
+    {
+        var cp = ParseCp<BlockCheckpoint>(checkpointJson) ?? new BlockCheckpoint();
+        var pattern = await ResolvePatternAsync(ctx, ct);
+        bool first = cp.F is null;
+        // Without a position the read starts where the stream says: by default every matching file
+        // from its start. With one, everything up to that offset has been read.
+        string? file = first ? await FirstRunFileAsync(ctx, pattern, ct) : cp.F;
+        long? offset = first ? null : cp.O;
+        (List<SqlRow> Rows, bool HasMore, bool Reread) cut;
+        for (int limit = Math.Max(1, max); ; limit *= 2)
+        {
+            SqlRows rows;
+            try
+            {
+                rows = await ctx.QueryAsync(BuildQuery(ctx, pattern, file, offset, limit), ct);
+            }
+            catch (SourceException e) when (first && e.Kind is SourceErrorKind.Other or SourceErrorKind.NotFound
+                                            && SkipReasonOnFirstReadFailure(e, pattern) is { } why)
+            {
+                throw new SqlStreamSkippedException(why);
+            }
+            cut = BlockCut.Cut(rows, max, FileColumn, OffsetColumn);
+            // One block larger than the limit: read it again with room for it.
+            if (!cut.Reread) break;
+        }
+
+        List<LogRecord> records = new();
+        foreach (var row in cut.Rows)
+        {
+            string? f = row.Str(FileColumn);
+            long? o = row.Long(OffsetColumn);
+            // The base name keeps keys the same whichever path the server reports the folder by.
+            var record = MapRow(ctx, row, $"{BaseName(f ?? "")}|{o}|{LogNormalizer.ShortHash(Identity(row))}", out var eventUtc);
+            if (eventUtc is { } at && at.Ticks > cp.T) cp.T = at.Ticks;
+            // The first read honours the look-back; later ones take everything after the position.
+            if (record is not null && !(first && eventUtc < ctx.SinceUtc)) records.Add(record);
+            if (f is not null) (cp.F, cp.O) = (f, o ?? 0);
+        }
+        return new(records, cut.Rows.Count == 0 || cp.F is null ? null : Ser(cp), cut.HasMore);
+    }
 }

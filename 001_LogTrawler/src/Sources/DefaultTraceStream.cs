@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.RegularExpressions;
 
 namespace LogTrawler.Sources;
@@ -35,8 +36,55 @@ ORDER BY t.EventSequence";
 
     public override string RequiredPermission(SqlServerInfo info) => "ALTER TRACE on the server (sys.traces and sys.fn_trace_gettable)";
 
-    public override Task<SqlStreamResult> ReadAsync(SqlStreamContext ctx, string? checkpointJson, int max, CancellationToken ct)
-        => throw new NotImplementedException();
+    /// <summary>
+    /// Reads on from the saved file and sequence through the rollover files up to the current one
+    /// (log_12.trc, log_13.trc ...). The default trace keeps five files, so the first read starts
+    /// four files back, and a resume never further back than that. The current file's event count
+    /// and last event time say when there is nothing new.
+    /// </summary>
+    public override async Task<SqlStreamResult> ReadAsync(SqlStreamContext ctx, string? checkpointJson, int max, CancellationToken ct)
+    {
+        var cp = ParseCp<DefaultTraceCheckpoint>(checkpointJson) ?? new DefaultTraceCheckpoint();
+        var trace = (await ctx.QueryAsync(new SqlQuery(PathQuery, PathSql), ct)).FirstOrDefault();
+        var path = trace?.Str("path");
+        if (string.IsNullOrEmpty(path))
+            throw new SqlStreamSkippedException("the default trace is not running (the 'default trace enabled' option is off)");
+        long? count = trace!.Long("event_count"), last = trace.Time("last_event_time")?.Ticks;
+        var m = FileName.Match(path);
+        long current = m.Success ? long.Parse(m.Groups["n"].Value, CultureInfo.InvariantCulture) : 0;
+        if (cp.S >= 0 && cp.F == current && count is not null && cp.Ec == count && cp.Le == last)
+            return new(new List<LogRecord>(), null, false);
+
+        // A file number below the saved one means the trace started over.
+        bool fresh = cp.S < 0 || cp.F > current;
+        long oldest = m.Success ? Math.Max(1, current - 4) : current;
+        long file = fresh ? oldest : Math.Max(cp.F, oldest), seq = !fresh && file == cp.F ? cp.S : 0;
+        // The look-back applies to the first read only.
+        var since = fresh ? ctx.SinceLocalOrMin() : SqlStreamContext.SqlMin;
+        List<LogRecord> records = new();
+        bool more = false;
+        for (long k = file; k <= current; k++)
+        {
+            if (records.Count >= max) { more = true; break; }
+            var name = m.Success ? m.Groups["prefix"].Value + k.ToString(CultureInfo.InvariantCulture) + m.Groups["ext"].Value : path!;
+            FileRead read;
+            try
+            {
+                // A later file starts its own sequence after a restart, so it is read from its start.
+                read = await ReadFileAsync(ctx, name, k, k == file ? seq : 0, max - records.Count, since, records, ct);
+            }
+            // An older rollover file may be gone already: its events are lost, the next file is read.
+            catch (SourceException e) when (k < current && e.Kind is SourceErrorKind.Other or SourceErrorKind.NotFound)
+            {
+                continue;
+            }
+            (file, seq) = (k, read.Seq);
+            if (read.More) { more = true; break; }
+        }
+        bool done = !more && file == current;
+        var next = Ser(new DefaultTraceCheckpoint { S = seq, F = file, Ec = done ? count : null, Le = done ? last : null });
+        return new(records, next == checkpointJson ? null : next, more);
+    }
 
     private sealed record FileRead(long Seq, bool More);
     /// <summary>
