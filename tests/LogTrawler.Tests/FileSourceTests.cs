@@ -38,7 +38,7 @@ public sealed class FileSourceTests : IDisposable
         Files = new FileSourceSettings { Paths = paths.ToList(), Format = format, Preset = preset, AssumeUtc = utc },
     };
 
-    private static SourceBatch Poll(ILogSource s, string? cp) => s.ReadAsync(cp, 1000, default).GetAwaiter().GetResult();
+    private static SourceBatch Poll(ILogSource s, string? cp) => s.ReadAsync(cp!, 1000, default).GetAwaiter().GetResult();
 
     /// <summary>Polls once, then again after the idle time so a held-back last entry comes out too.</summary>
     private List<LogRecord> ReadAll(FileLogSource s)
@@ -152,7 +152,7 @@ public sealed class FileSourceTests : IDisposable
         var missing = Path.Combine(_dir, "gone", "*.log");
 
         var batch = Poll(Source(FileFormat.Generic, paths: [file, missing]), null);
-        var ex = await Assert.ThrowsAsync<SourceException>(() => Source(FileFormat.Generic, paths: [missing, Path.Combine(_dir, "x.log")]).ReadAsync(null, 10, default));
+        var ex = await Assert.ThrowsAsync<SourceException>(() => Source(FileFormat.Generic, paths: [missing, Path.Combine(_dir, "x.log")]).ReadAsync(null!, 10, default));
 
         Assert.Single(batch.Records);
         Assert.Contains(batch.Warnings, w => w.StartsWith(missing, StringComparison.Ordinal));
