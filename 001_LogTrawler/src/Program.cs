@@ -91,7 +91,9 @@ public static class Program
 
                     await AppLicense.RevalidateIfDueAsync();
                     var licensed = AppLicense.IsAllowedToRun;
-                    var run = RunOnceAsync(engine!, config, licensed, TakePollRequest(AppPaths.PollRequestFile), ct);
+                    var request = TakePollRequest(AppPaths.PollRequestFile);
+                    var current = engine!;
+                    var run = Task.Run(() => RunOnceAsync(current, config, licensed, request, ct));
                     runs.Add(run);
                     // A quick run is written up as soon as it ends; a slow one as it stands at the tick.
                     await Task.WhenAny(run, tick);
