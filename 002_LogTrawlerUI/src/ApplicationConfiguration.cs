@@ -5,6 +5,5 @@ static class ApplicationConfiguration
         Application.EnableVisualStyles();
         // Must run before any window is created, or Windows Forms throws.
         Application.SetCompatibleTextRenderingDefault(false);
-        Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
     }
 }

@@ -261,7 +261,6 @@ sealed class ConfigEditorForm : Form
             using var dialog = new FolderBrowserDialog
             {
                 Description = "Folder for LogTrawler's Store (a 'Store' subfolder is created inside it)",
-                UseDescriptionForTitle = true
             };
             if (dialog.ShowDialog(this) == DialogResult.OK)
             {
@@ -418,7 +417,7 @@ sealed class ConfigEditorForm : Form
 
 /// <summary>
 /// Keeps design-time widths, heights and grid column widths scaled to the
-/// control's current DPI, when its handle is created and when the DPI changes.
+/// control's current DPI, when its handle is created.
 /// </summary>
 internal static class DpiFit
 {
@@ -428,27 +427,33 @@ internal static class DpiFit
     /// </summary>
     internal static int Scale(int design, int dpi) => (int)Math.Round(design * Math.Max(dpi, 96) / 96d);
 
+    // Control.DeviceDpi and DpiChangedAfterParent are missing from Mono's Windows Forms; the DPI
+    // its graphics report serves instead, and the DPI never changes under a running window there.
+    private static int Dpi(Control c)
+    {
+        using var g = c.CreateGraphics();
+        return (int)Math.Round(g.DpiX);
+    }
+
     public static void Width(Control c, int designWidth)
     {
-        // The handle may not exist yet, so the width is set when it is created, again on every DPI
-        // change, and at once if the handle is already there.
-        c.HandleCreated += (_, _) => c.Width = Scale(designWidth, c.DeviceDpi);
-        c.DpiChangedAfterParent += (_, _) => c.Width = Scale(designWidth, c.DeviceDpi);
+        // The handle may not exist yet, so the width is set when it is created, and at once if the
+        // handle is already there.
+        c.HandleCreated += (_, _) => c.Width = Scale(designWidth, Dpi(c));
 
         if (c.IsHandleCreated)
         {
-            c.Width = Scale(designWidth, c.DeviceDpi);
+            c.Width = Scale(designWidth, Dpi(c));
         }
     }
 
     public static void Height(Control c, int designHeight)
     {
-        c.HandleCreated += (_, _) => c.Height = Scale(designHeight, c.DeviceDpi);
-        c.DpiChangedAfterParent += (_, _) => c.Height = Scale(designHeight, c.DeviceDpi);
+        c.HandleCreated += (_, _) => c.Height = Scale(designHeight, Dpi(c));
 
         if (c.IsHandleCreated)
         {
-            c.Height = Scale(designHeight, c.DeviceDpi);
+            c.Height = Scale(designHeight, Dpi(c));
         }
     }
 
@@ -462,7 +467,6 @@ internal static class DpiFit
             .ToArray();
 
         g.HandleCreated += (_, _) => Apply(g, design);
-        g.DpiChangedAfterParent += (_, _) => Apply(g, design);
 
         if (g.IsHandleCreated)
         {
@@ -475,7 +479,7 @@ internal static class DpiFit
         for (int i = 0; i < g.Columns.Count && i < design.Length; i++)
         {
             var column = g.Columns[i];
-            var width = Scale(design[i], g.DeviceDpi);
+            var width = Scale(design[i], Dpi(g));
 
             if (column.AutoSizeMode == DataGridViewAutoSizeColumnMode.Fill)
             {

@@ -3,7 +3,7 @@ namespace LogTrawler_UI;
 using System.Diagnostics;
 using LogTrawler.Licensing;
 
-using SOLMEVIO.Tools;
+using SGU.Tools;
 
 /// <summary>The License page: shows the current status and lets the user start a trial, activate a purchased key or import a license file.</summary>
 internal sealed class LicensePanel : UserControl
@@ -197,7 +197,7 @@ internal sealed class LicensePanel : UserControl
         _status.ForeColor = AppLicense.IsAllowedToRun ? Color.DarkGreen : Color.DarkRed;
 
         // A trial can only start on a computer that has never activated a paid license.
-        var canTrial = AppLicense.Status == LicenseStatus.NotActivated;
+        var canTrial = AppLicense.Status == LicenseStatus.Missing;
         _trial.Enabled = canTrial;
         _trialEmail.Enabled = canTrial;
     }
@@ -208,7 +208,7 @@ internal sealed class LicensePanel : UserControl
         _import.Enabled = !busy;
         // The trial rule is checked again here, so clearing the busy state cannot re-enable the
         // trial after a license was activated.
-        var canTrial = !busy && AppLicense.Status == LicenseStatus.NotActivated;
+        var canTrial = !busy && AppLicense.Status == LicenseStatus.Missing;
         _trial.Enabled = canTrial;
         _trialEmail.Enabled = canTrial;
         // Every action is disabled while a request is running, so a second click cannot start an

@@ -108,13 +108,13 @@ internal sealed class SourceEditorDialog : Form
             body.Controls.Add(_useSuggested);
             body.Controls.Add(Line("Format", _format));
             body.Controls.Add(_formatNote);
-            FormatRow(body, Line("Entry starts with", _lineStart), f => f == FileFormat.LinePrefixed);
+            FormatRow(body, Line("Entry starts with", _lineStart), f => f == FileFormat.Generic);
             FormatRow(body, Line("Pattern", _pattern), f => f == FileFormat.Pattern);
-            FormatRow(body, Line("Time format", _timeFormat), f => f is FileFormat.W3C or FileFormat.Pattern or FileFormat.Delimited or FileFormat.Json or FileFormat.KeyValue);
+            FormatRow(body, Line("Time format", _timeFormat), f => f is FileFormat.W3c or FileFormat.Pattern or FileFormat.Csv or FileFormat.JsonLines or FileFormat.Logfmt);
             FormatRow(body, Line("Time field", _timeField), IsFieldFormat);
             FormatRow(body, Line("Level field", _levelField), IsFieldFormat);
             FormatRow(body, Line("Message field", _messageField), IsFieldFormat);
-            FormatRow(body, Line("Delimiter", _delimiter), f => f == FileFormat.Delimited);
+            FormatRow(body, Line("Delimiter", _delimiter), f => f == FileFormat.Csv);
             body.Controls.Add(Line("Hold a last line (seconds)", _idle));
             body.Controls.Add(Hint("A line without a newline yet, or a multi-line entry that may still grow, is held back until more arrives or the file has been quiet this long."));
             body.Controls.Add(Line("First run: skip files older than (hours)", _lookbackFiles));
@@ -171,7 +171,7 @@ internal sealed class SourceEditorDialog : Form
         => this._formatRows.Any(r => r.Row.Contains(box) && r.Show(SelectedFormat));
 
     private static bool IsFieldFormat(FileFormat f)
-        => f is FileFormat.Json or FileFormat.Delimited or FileFormat.KeyValue;
+        => f is FileFormat.JsonLines or FileFormat.Csv or FileFormat.Logfmt;
 
     private void FormatRow(FlowLayoutPanel body, Control row, Func<FileFormat, bool> show)
     {
@@ -284,7 +284,7 @@ internal sealed class SourceEditorDialog : Form
         if (suggestion == null) return;
         // Blank lines and surrounding spaces are dropped, and the suggestion is added only when no
         // line already matches it ignoring case, so pressing the button twice adds it once.
-        var lines = _paths.Text.Split(new[] { "\r", "\n" }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList();
+        var lines = _paths.Text.Split(new[] { "\r", "\n" }, StringSplitOptions.RemoveEmptyEntries).Select(l => l.Trim()).Where(l => l.Length > 0).ToList();
         if (!lines.Contains(suggestion, StringComparer.OrdinalIgnoreCase)) lines.Add(suggestion);
         _paths.Text = string.Join(Environment.NewLine, lines);
     }
@@ -348,7 +348,7 @@ internal sealed class SourceEditorDialog : Form
         {
             // Split on both CR and LF with empty entries removed, so CRLF, LF or stray blank lines
             // all give one path per non-empty line.
-            copy.Files.Paths = _paths.Text.Split(new[] { "\r", "\n" }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList();
+            copy.Files.Paths = _paths.Text.Split(new[] { "\r", "\n" }, StringSplitOptions.RemoveEmptyEntries).Select(l => l.Trim()).Where(l => l.Length > 0).ToList();
             var entry = SelectedEntry;
             copy.Files.Format = entry.Format;
             // Preset holds the catalog key only for preset entries; a plain format saves an empty
