@@ -23,14 +23,14 @@ internal sealed class AuditFilesStream : BlockFileStream
             : "VIEW SERVER SECURITY AUDIT on the server (sys.fn_get_audit_file), and the audit folder must be readable by the SQL Server service";
     }
 
-    protected override Task<string?> ResolvePatternAsync(SqlStreamContext ctx, CancellationToken ct)
+    protected override Task<string> ResolvePatternAsync(SqlStreamContext ctx, CancellationToken ct)
     {
         string? pattern = ctx.Settings.AuditPath?.Trim();
         if (string.IsNullOrEmpty(pattern)) throw new SourceException(SourceErrorKind.Other,
             "AuditFiles is switched on but no audit file path is set. Set the audit file pattern as the SQL Server sees it, e.g. D:\\Audit\\ServerAudit_*.sqlaudit.", null);
         if (!pattern.Contains('*')) throw new SourceException(SourceErrorKind.Other,
             "The audit path needs a file name pattern with a * (for example D:\\Audit\\ServerAudit_*.sqlaudit); a bare folder is rejected by SQL Server.", null);
-        return Task.FromResult<string?>(pattern);
+        return Task.FromResult(pattern!);
     }
 
     protected override SqlQuery BuildQuery(SqlStreamContext ctx, string pattern, string? file, long? offset, int maxRows)
