@@ -43,9 +43,9 @@ internal sealed class SourcesPanel : UserControl
 
         _list.Columns.Add("Name", 200);
         _list.Columns.Add("Kind", 80);
-        _list.Columns.Add("Enabled", 60);
+        _list.Columns.Add("Enabled", 70);
         _list.Columns.Add("State", 80);
-        _list.Columns.Add("Last poll", 120);
+        _list.Columns.Add("Last poll", 150);
         _list.Columns.Add("Records", 80, HorizontalAlignment.Right);
         _list.Columns.Add("Last error", 320);
 
@@ -61,22 +61,22 @@ internal sealed class SourcesPanel : UserControl
         _poll.Click += (_, _) => PollNow();
         _list.SelectedIndexChanged += (_, _) => UpdateButtons();
 
-        var bar = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, FlowDirection = FlowDirection.LeftToRight, WrapContents = false };
+        var bar = new FlowLayoutPanel { AutoSize = true, FlowDirection = FlowDirection.LeftToRight, WrapContents = false };
         bar.Controls.AddRange([ _add, _edit, _remove, _test, _poll ]);
         var hint = new Label
         {
-            Dock = DockStyle.Top,
             AutoSize = true,
+            MaximumSize = new Size(900, 0),
             ForeColor = SystemColors.GrayText,
-            Padding = new Padding(0, 0, 0, 6),
+            Margin = new Padding(3, 0, 0, 6),
             Text = "Changes here are kept until you press Save. Test reads the source from this computer with your account; the service reads it with its own. Poll now asks the service to read the selected sources (all when none is selected) as saved.",
         };
-        hint.MaximumSize = new Size(900, 0);
+        var top = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, FlowDirection = FlowDirection.TopDown, WrapContents = false };
+        top.Controls.AddRange([ bar, hint ]);
 
         // The fill-docked list is added first so the top and bottom strips take their space first.
         Controls.Add(_list);
-        Controls.Add(hint);
-        Controls.Add(bar);
+        Controls.Add(top);
         Controls.Add(_message);
 
         // The state columns follow status.json while the page is on screen.

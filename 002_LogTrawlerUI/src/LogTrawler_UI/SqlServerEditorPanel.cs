@@ -51,7 +51,7 @@ internal sealed class SqlServerEditorPanel : UserControl
     private readonly NumericUpDown _lookback = new() { Minimum = 0, Maximum = 8760, Width = 80 };
     private readonly TextBox _auditPath = new() { Width = 380, PlaceholderText = @"D:\Audit\Server_*.sqlaudit" };
     private readonly NumericUpDown _archives = new() { Minimum = 0, Maximum = 99, Width = 80 };
-    private readonly CheckBox _readFile = new() { Text = "Read the error log files themselves when this computer can see them (only the new lines each time)", AutoSize = true, MaximumSize = new(640, 0) };
+    private readonly CheckBox _readFile = new() { Text = "Read the error log files directly when this computer can see them", AutoSize = true };
     private readonly TextBox _errorLogFolder = new() { Width = 440, PlaceholderText = "blank = the folder SQL Server reports" };
 
     private readonly Button _test = new() { Text = "Test connection", AutoSize = true };
@@ -104,7 +104,7 @@ internal sealed class SqlServerEditorPanel : UserControl
             Hint("Besides the current error log, how many archived ones (ERRORLOG.1, .2, ...) are read on each pass, 0 to 99."),
             _readFile,
             Line("Error log folder", _errorLogFolder),
-            Hint("Where ERRORLOG and SQLAGENT.OUT are, as a folder or share this computer can read, e.g. " + folderExample +
+            Hint("Read directly, only the new lines are taken each time. Where ERRORLOG and SQLAGENT.OUT are, as a folder or share this computer can read, e.g. " + folderExample +
                  " with the instance's own folder in place of MSSQL*. Blank works when SQL Server runs on this computer.")));
         var testRow = new FlowLayoutPanel { AutoSize = true, FlowDirection = FlowDirection.LeftToRight, WrapContents = false };
         testRow.Controls.AddRange(new Control[] { _test, _stop });
@@ -280,9 +280,11 @@ internal sealed class SqlServerEditorPanel : UserControl
 
     private static GroupBox Box(string title, params Control[] children)
     {
-        var stack = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, Dock = DockStyle.Fill };
+        // Placed below the caption: padding applies only to docked children, and a docked one stops
+        // the box from sizing to it.
+        var stack = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, Location = new(10, 20) };
         stack.Controls.AddRange(children);
-        var group = new GroupBox { Text = title, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, Padding = new(10, 6, 10, 8), Margin = new(0, 0, 0, 10) };
+        var group = new GroupBox { Text = title, AutoSize = true, MinimumSize = new(700, 0), Padding = new(10, 6, 10, 8), Margin = new(0, 0, 0, 10) };
         group.Controls.Add(stack);
         return group;
     }
