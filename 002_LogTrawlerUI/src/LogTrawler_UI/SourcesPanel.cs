@@ -31,6 +31,8 @@ internal sealed class SourcesPanel : UserControl
     private readonly Label _message = new() { Dock = DockStyle.Bottom, AutoSize = false, Height = 44, AutoEllipsis = true, Padding = new Padding(4) };
     private readonly System.Windows.Forms.Timer _refresh = new() { Interval = 5000 };
     private readonly CancellationTokenSource _closing = new();
+    // A test in progress keeps the Test button off until it ends.
+    private bool _testing;
 
     /// <summary>Raised when a source is added, edited or removed.</summary>
     public event Action? Changed;
@@ -138,7 +140,7 @@ internal sealed class SourcesPanel : UserControl
         int selected = _list.SelectedIndices.Count;
         _edit.Enabled = selected == 1;
         _remove.Enabled = selected > 0;
-        _test.Enabled = selected == 1 && _test.Tag == null;
+        _test.Enabled = selected == 1 && !_testing;
     }
 
     private void Say(string text, Color color)
@@ -206,8 +208,7 @@ internal sealed class SourcesPanel : UserControl
     {
         if (_list.SelectedIndices.Count != 1) return;
         var source = Sources[_list.SelectedIndices[0]];
-        // The Tag marks a test in progress, so the button stays off while it runs.
-        _test.Tag = source;
+        _testing = true;
         _test.Enabled = false;
         Say($"Testing '{source.Name}'...", SystemColors.ControlText);
         try
@@ -223,7 +224,7 @@ internal sealed class SourcesPanel : UserControl
         }
         finally
         {
-            _test.Tag = null;
+            _testing = false;
             if (!IsDisposed) UpdateButtons();
         }
     }
