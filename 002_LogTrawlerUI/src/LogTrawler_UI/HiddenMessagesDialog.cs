@@ -24,6 +24,80 @@ internal sealed class HiddenMessagesDialog : Form
     /// </summary>
     public List<string>? Result { get; private set; }
 
+    public HiddenMessagesDialog(IEnumerable<string> rules)
+    {
+        Text = "Hidden messages";
+        Font = SystemFonts.MessageBoxFont ?? Font;
+        MinimizeBox = false;
+        ShowInTaskbar = false;
+        AutoScaleDimensions = new(96, 96);
+        AutoScaleMode = AutoScaleMode.Dpi;
+
+        var help = new Label
+        {
+            Dock = DockStyle.Top,
+            AutoSize = true,
+            MaximumSize = new(660, 0),
+            Padding = new(0, 0, 0, 6),
+            Text = "Messages that match a line are left out of the search, one wildcard pattern per line (* matches anything). " +
+                   "Use the first words of the message and a trailing *, for example:\r\n" +
+                   "    Teams is currently disabled. *\r\n" +
+                   "Several similar messages fold into one line with more wildcards, for example:\r\n" +
+                   "    A max-length lookahead failed to match. * wiped pos=* unwind=skipped\r\n" +
+                   $"A line needs at least {HiddenMessages.MinSolidCharacters} letters or digits in a row; at most {HiddenMessages.MaxRules} lines.",
+        };
+        _rules = new TextBox
+        {
+            Dock = DockStyle.Fill,
+            Multiline = true,
+            AcceptsReturn = true,
+            WordWrap = false,
+            ScrollBars = ScrollBars.Both,
+            Font = new Font(FontFamily.GenericMonospace, 9f),
+            Lines = rules.ToArray(),
+        };
+
+        var ok = new Button { Text = "OK", AutoSize = true, Padding = new(14, 2, 14, 2) };
+        var cancel = new Button { Text = "Cancel", AutoSize = true, DialogResult = DialogResult.Cancel, Padding = new(10, 2, 10, 2) };
+        var buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, FlowDirection = FlowDirection.RightToLeft, AutoSize = true, Padding = new(8) };
+        buttons.Controls.AddRange(new Control[] { cancel, ok });
+        ok.Click += (_, _) =>
+        {
+            if (Accept() is { } problem)
+                MessageBox.Show(this, problem, "LogTrawler", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+        };
+        // No AcceptButton: Enter starts a new line in the rules box.
+        CancelButton = cancel;
+
+        var body = new Panel { Dock = DockStyle.Fill, Padding = new(12) };
+        body.Controls.Add(_rules);
+        body.Controls.Add(help);
+        Controls.Add(body);
+        Controls.Add(buttons);
+        ScreenFit.Init(this, new Size(720, 480), new Size(480, 320), SourceEditorDialog.OwnerTarget);
+    }
+
+    /// <summary>
+    /// What OK does: the reason the lines are refused, or null once <see cref="Result"/> is set and
+    /// the dialog closes.
+    /// </summary>
+    internal string? Accept()
+    {
+        var weak = UnsafeLines();
+        if (weak.Count > 0)
+            return $"These lines have too little text to identify a message by (they need {HiddenMessages.MinSolidCharacters} letters or digits in a row):\n\n" +
+                   string.Join("\n", weak);
+
+        // Counted before cleaning, since Clean quietly keeps only the first MaxRules.
+        var count = _rules.Lines.Select(l => l.Trim()).Where(l => l.Length > 0).Distinct(StringComparer.OrdinalIgnoreCase).Count();
+        if (count > HiddenMessages.MaxRules)
+            return $"There are {count} rules; at most {HiddenMessages.MaxRules} are allowed. Fold similar messages into one line with wildcards.";
+
+        Result = BuildResult();
+        DialogResult = DialogResult.OK;
+        return null;
+    }
+
     /// The editor's text box - exposed so the dialog's behaviour can be tested headlessly, since tests cannot
     /// drive keyboard focus into a modal dialog.
     internal TextBox RulesBox => _rules;
