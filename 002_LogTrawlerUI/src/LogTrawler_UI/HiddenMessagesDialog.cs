@@ -37,10 +37,9 @@ internal sealed class HiddenMessagesDialog : Form
         {
             Dock = DockStyle.Top,
             AutoSize = true,
-            MaximumSize = new(660, 0),
             Padding = new(0, 0, 0, 6),
-            Text = "Messages that match a line are left out of the search, one wildcard pattern per line (* matches anything). " +
-                   "Use the first words of the message and a trailing *, for example:\r\n" +
+            Text = "Messages that match a line are left out of the search: one wildcard pattern per line, * matches anything.\r\n" +
+                   "The useful sentence sits at the start of a message, so use its first words and a trailing *, for example:\r\n" +
                    "    Teams is currently disabled. *\r\n" +
                    "Several similar messages fold into one line with more wildcards, for example:\r\n" +
                    "    A max-length lookahead failed to match. * wiped pos=* unwind=skipped\r\n" +
@@ -74,6 +73,8 @@ internal sealed class HiddenMessagesDialog : Form
         body.Controls.Add(help);
         Controls.Add(body);
         Controls.Add(buttons);
+        // The lines start unselected, so the first key typed does not replace them all.
+        Shown += (_, _) => _rules.Select(0, 0);
         ScreenFit.Init(this, new Size(720, 480), new Size(480, 320), SourceEditorDialog.OwnerTarget);
     }
 
