@@ -38,10 +38,10 @@ internal sealed class HiddenMessagesDialog : Form
             Dock = DockStyle.Top,
             AutoSize = true,
             Padding = new(0, 0, 0, 6),
-            Text = "Messages that match a line are left out of the search: one wildcard pattern per line, * matches anything.\r\n" +
-                   "The useful sentence sits at the start of a message, so use its first words and a trailing *, for example:\r\n" +
+            Text = "Messages that match a line are left out of the search; * matches anything.\r\n" +
+                   "Use the first words of a message and a trailing *, for example:\r\n" +
                    "    Teams is currently disabled. *\r\n" +
-                   "Several similar messages fold into one line with more wildcards, for example:\r\n" +
+                   "Fold similar messages into one line with more wildcards, for example:\r\n" +
                    "    A max-length lookahead failed to match. * wiped pos=* unwind=skipped\r\n" +
                    $"A line needs at least {HiddenMessages.MinSolidCharacters} letters or digits in a row; at most {HiddenMessages.MaxRules} lines.",
         };
