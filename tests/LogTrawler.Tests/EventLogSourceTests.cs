@@ -40,24 +40,6 @@ public class EventLogSourceTests
         public void Dispose() { }
     }
 
-    private sealed class MemoryStore : ILogStore
-    {
-        public List<LogRecord> Records = [];
-        public bool CanWrite => true;
-        public Task<int> AppendAsync(IReadOnlyList<LogRecord> records, CancellationToken ct = default)
-        {
-            Records.AddRange(records);
-            return Task.FromResult(records.Count);
-        }
-        public Task<LogPage> SearchAsync(LogFilter filter, CancellationToken ct = default) => throw new NotSupportedException();
-        public Task<StoreValues> GetValuesAsync(DateTime? fromUtc, DateTime? toUtc, CancellationToken ct = default) => throw new NotSupportedException();
-        public Task<StoreInfo> GetInfoAsync(CancellationToken ct = default) => throw new NotSupportedException();
-        public Task<int> ApplyRetentionAsync(int keepDays, DateTime nowUtc, CancellationToken ct = default) => throw new NotSupportedException();
-        public Task<int> ExportZipAsync(string zipPath, DateTime? fromUtc, DateTime? toUtc, CancellationToken ct = default) => throw new NotSupportedException();
-        public Task<long> ExportCsvAsync(LogFilter filter, string csvPath, long maxRows, CancellationToken ct = default) => throw new NotSupportedException();
-        public void Dispose() { }
-    }
-
     private static RawEvent Ev(long id, double hoursAgo, int? level = 4, string? message = "m") =>
         new(id, Now.AddHours(-hoursAgo), level, null, 100 + (int)id, "Prov", "HOSTA", message, "<Event/>");
 

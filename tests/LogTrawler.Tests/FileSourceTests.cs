@@ -93,24 +93,6 @@ public sealed class FileSourceTests : IDisposable
         Assert.Equal(file, r.FilePath);
     }
 
-    private sealed class MemoryStore : ILogStore
-    {
-        public readonly List<LogRecord> Records = [];
-        public bool CanWrite => true;
-        public Task<int> AppendAsync(IReadOnlyList<LogRecord> records, CancellationToken ct = default)
-        {
-            Records.AddRange(records);
-            return Task.FromResult(records.Count);
-        }
-        public Task<LogPage> SearchAsync(LogFilter filter, CancellationToken ct = default) => throw new NotSupportedException();
-        public Task<StoreValues> GetValuesAsync(DateTime? fromUtc, DateTime? toUtc, CancellationToken ct = default) => throw new NotSupportedException();
-        public Task<StoreInfo> GetInfoAsync(CancellationToken ct = default) => throw new NotSupportedException();
-        public Task<int> ApplyRetentionAsync(int keepDays, DateTime nowUtc, CancellationToken ct = default) => throw new NotSupportedException();
-        public Task<int> ExportZipAsync(string zipPath, DateTime? fromUtc, DateTime? toUtc, CancellationToken ct = default) => throw new NotSupportedException();
-        public Task<long> ExportCsvAsync(LogFilter filter, string csvPath, long maxRows, CancellationToken ct = default) => throw new NotSupportedException();
-        public void Dispose() { }
-    }
-
     [Fact]
     public async Task CollectorStoresAFileShareSourceAndResumes()
     {

@@ -1,4 +1,5 @@
 using System.Runtime.CompilerServices;
+using LogTrawler.Store;
 
 namespace LogTrawler.Tests;
 
@@ -17,4 +18,23 @@ internal static class TestData
         Directory.CreateDirectory(path);
         return path;
     }
+}
+
+/// <summary>Keeps appended records in memory, for tests of the collection path.</summary>
+internal sealed class MemoryStore : ILogStore
+{
+    public readonly List<LogRecord> Records = [];
+    public bool CanWrite => true;
+    public Task<int> AppendAsync(IReadOnlyList<LogRecord> records, CancellationToken ct = default)
+    {
+        Records.AddRange(records);
+        return Task.FromResult(records.Count);
+    }
+    public Task<LogPage> SearchAsync(LogFilter filter, CancellationToken ct = default) => throw new NotSupportedException();
+    public Task<StoreValues> GetValuesAsync(DateTime? fromUtc, DateTime? toUtc, CancellationToken ct = default) => throw new NotSupportedException();
+    public Task<StoreInfo> GetInfoAsync(CancellationToken ct = default) => throw new NotSupportedException();
+    public Task<int> ApplyRetentionAsync(int keepDays, DateTime nowUtc, CancellationToken ct = default) => throw new NotSupportedException();
+    public Task<int> ExportZipAsync(string zipPath, DateTime? fromUtc, DateTime? toUtc, CancellationToken ct = default) => throw new NotSupportedException();
+    public Task<long> ExportCsvAsync(LogFilter filter, string csvPath, long maxRows, CancellationToken ct = default) => throw new NotSupportedException();
+    public void Dispose() { }
 }
