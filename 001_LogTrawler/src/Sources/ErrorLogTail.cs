@@ -1,6 +1,5 @@
 using System.Globalization;
 using System.IO;
-using System.Text;
 using System.Text.RegularExpressions;
 
 namespace LogTrawler.Sources;
@@ -41,9 +40,8 @@ internal static class ErrorLogTail
         long length = fs.Length;
         var head = Bytes(fs, 0, Math.Min(length, 512));
         // ERRORLOG is UTF-16; a UTF-8 file is read too.
-        (Encoding enc, int bom) = head.Length >= 2 && head[0] == 0xFF && head[1] == 0xFE ? (Encoding.Unicode, 2)
-            : head.Length >= 3 && head[0] == 0xEF && head[1] == 0xBB && head[2] == 0xBF ? (new UTF8Encoding(false), 3)
-            : (head.Length >= 2 && head[1] == 0 ? Encoding.Unicode : new UTF8Encoding(false), 0);
+        var (name, bom) = FileLogSource.DetectEncoding(head);
+        var enc = FileLogSource.EncodingFor(name);
         var first = enc.GetString(head, bom, head.Length - bom);
         var uid = LogNormalizer.ShortHash(first.IndexOf('\n') is var nl and >= 0 ? first[..nl] : first);
         if (state is { Off: > 0 } && (length < state.Off || uid != state.Uid))
@@ -63,7 +61,8 @@ internal static class ErrorLogTail
         {
             int next = at < whole ? text.IndexOf('\n', at) + 1 : whole;
             var m = at < whole ? (agent ? AgentHead : ServerHead).Match(text, at, next - at) : null;
-            bool starts = m is { Success: true } && DateTime.TryParse(m.Groups["ts"].Value, CultureInfo.InvariantCulture, DateTimeStyles.None, out _);
+            DateTime time = default;
+            bool starts = m is { Success: true } && DateTime.TryParse(m.Groups["ts"].Value, CultureInfo.InvariantCulture, DateTimeStyles.None, out time);
             if ((starts || at == whole) && cur is { } c)
             {
                 int ord = c.Time.Ticks == prevT ? prevN + 1 : 0;
@@ -74,8 +73,7 @@ internal static class ErrorLogTail
             if (at == whole) break;
             if (starts)
             {
-                var time = DateTime.Parse(m!.Groups["ts"].Value, CultureInfo.InvariantCulture, DateTimeStyles.None);
-                cur = agent ? (time, "", m.Groups["mark"].Value switch { "!" => 1, "+" => 2, _ => 3 }, at + m.Length)
+                cur = agent ? (time, "", m!.Groups["mark"].Value switch { "!" => 1, "+" => 2, _ => 3 }, at + m.Length)
                             : (time, m.Groups["proc"].Value, 0, at + m.Length);
             }
             at = next;

@@ -736,7 +736,7 @@ public sealed class FileLogSource : ILogSource
         _ => buf[i] == '\n',
     };
 
-    private static Encoding EncodingFor(string enc) => enc switch
+    internal static Encoding EncodingFor(string enc) => enc switch
     {
         "utf16le" => new UnicodeEncoding(bigEndian: false, byteOrderMark: false),
         "utf16be" => new UnicodeEncoding(bigEndian: true, byteOrderMark: false),
