@@ -179,7 +179,7 @@ internal sealed class SourceEditorDialog : Form
         _formatRows.Add((row, show));
     }
 
-    private static FlowLayoutPanel Line(string caption, Control box)
+    internal static FlowLayoutPanel Line(string caption, Control box)
     {
         var panel = new FlowLayoutPanel { AutoSize = true, FlowDirection = FlowDirection.LeftToRight, WrapContents = false, Margin = new(0, 3, 0, 3) };
         panel.Controls.Add(new Label { Text = caption, AutoSize = true, MinimumSize = new(200, 24), TextAlign = ContentAlignment.MiddleLeft });

@@ -77,47 +77,47 @@ internal sealed class SqlServerEditorPanel : UserControl
             streams.Controls.Add(box);
         }
 
-        // The folder part of the usual error log location, offered as an example.
-        var folderExample = SqlLogDefaults.ErrorLogGlob[..SqlLogDefaults.ErrorLogGlob.LastIndexOf('\\')];
-
         var body = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, Padding = new(12) };
-        body.Controls.Add(Line("Name", _name));
+        body.Controls.Add(SourceEditorDialog.Line("Name", _name));
         body.Controls.Add(Box("Connection",
-            Line("Instance", _instance),
-            Line("Authentication", _auth),
+            SourceEditorDialog.Line("Instance", _instance),
+            SourceEditorDialog.Line("Authentication", _auth),
             _windowsNote,
-            Line("Login", _user),
-            Line("Password", _password),
+            SourceEditorDialog.Line("Login", _user),
+            SourceEditorDialog.Line("Password", _password),
             _passwordNote,
             _encrypt,
             _trust,
             _readOnly,
-            Line("Connect timeout (seconds)", _connectTimeout),
-            Line("Query timeout (seconds)", _commandTimeout)));
+            SourceEditorDialog.Line("Connect timeout (seconds)", _connectTimeout),
+            SourceEditorDialog.Line("Query timeout (seconds)", _commandTimeout)));
         body.Controls.Add(Box("What to collect",
             streams,
-            Line("First run: look back (hours)", _lookback),
+            SourceEditorDialog.Line("First run: look back (hours)", _lookback),
             Hint("0 = everything the server still keeps. Only applies the first time."),
-            Line("Audit files", _auditPath),
+            SourceEditorDialog.Line("Audit files", _auditPath),
             Hint("For SQL Server Audit files: the audit files as the server sees them, with a * for the rollover number."),
-            Line("Old error logs to read", _archives),
+            SourceEditorDialog.Line("Old error logs to read", _archives),
             Hint("Besides the current error log, how many archived ones (ERRORLOG.1, .2, ...) are read on each pass, 0 to 99."),
             _readFile,
-            Line("Error log folder", _errorLogFolder),
-            Hint("Read directly, only the new lines are taken each time. Where ERRORLOG and SQLAGENT.OUT are, as a folder or share this computer can read, e.g. " + folderExample +
+            SourceEditorDialog.Line("Error log folder", _errorLogFolder),
+            Hint("Read directly, only the new lines are taken each time. Where ERRORLOG and SQLAGENT.OUT are, as a folder or share this computer can read, e.g. " + FolderExample +
                  " with the instance's own folder in place of MSSQL*. Blank works when SQL Server runs on this computer.")));
         var testRow = new FlowLayoutPanel { AutoSize = true, FlowDirection = FlowDirection.LeftToRight, WrapContents = false };
         testRow.Controls.AddRange(new Control[] { _test, _stop });
         body.Controls.Add(Box("Test", testRow, _probe));
-        body.Controls.Add(Line("Poll every (seconds)", _poll));
+        body.Controls.Add(SourceEditorDialog.Line("Poll every (seconds)", _poll));
         body.Controls.Add(Hint("0 = the default from Settings. The error log and default trace streams are read at most every 5 minutes."));
-        body.Controls.Add(Line("Host label", _host));
+        body.Controls.Add(SourceEditorDialog.Line("Host label", _host));
         body.Controls.Add(_enabled);
         Controls.Add(body);
 
         _test.Click += async (_, _) => await ProbeAsync();
         _stop.Click += (_, _) => _probeCancel?.Cancel();
     }
+
+    /// <summary>The folder part of the usual error log location, offered as an example.</summary>
+    private static string FolderExample => SqlLogDefaults.ErrorLogGlob[..SqlLogDefaults.ErrorLogGlob.LastIndexOf('\\')];
 
     private SqlAuthMode SelectedAuth => _auth.SelectedIndex == 1 ? SqlAuthMode.SqlLogin : SqlAuthMode.Windows;
 
@@ -203,7 +203,7 @@ internal sealed class SqlServerEditorPanel : UserControl
             if (folder.IndexOfAny(['*', '?']) >= 0)
                 problems.Add("The error log folder is one folder, not a pattern: put the instance's own folder in place of the *.");
             else if (!Path.IsPathFullyQualified(folder))
-                problems.Add("The error log folder must be a full path or a share, e.g. " + SqlLogDefaults.ErrorLogGlob[..SqlLogDefaults.ErrorLogGlob.LastIndexOf('\\')] + ".");
+                problems.Add("The error log folder must be a full path or a share, e.g. " + FolderExample + ".");
         }
         return problems;
     }
@@ -266,14 +266,6 @@ internal sealed class SqlServerEditorPanel : UserControl
             lines.Add($"{text}: {s.State} - {s.Detail}" + (s.Needed != null ? " Needs: " + s.Needed + "." : ""));
         }
         return string.Join(Environment.NewLine, lines);
-    }
-
-    private static FlowLayoutPanel Line(string caption, Control box)
-    {
-        var panel = new FlowLayoutPanel { AutoSize = true, FlowDirection = FlowDirection.LeftToRight, WrapContents = false, Margin = new(0, 3, 0, 3) };
-        panel.Controls.Add(new Label { Text = caption, AutoSize = true, MinimumSize = new(200, 24), TextAlign = ContentAlignment.MiddleLeft });
-        panel.Controls.Add(box);
-        return panel;
     }
 
     private static Label Hint(string text) => new() { Text = text, AutoSize = true, MaximumSize = new(640, 0), ForeColor = SystemColors.GrayText, Margin = new(0, 0, 0, 6) };
