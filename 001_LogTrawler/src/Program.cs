@@ -58,6 +58,7 @@ public static class Program
         string? storeFolder = null;
         DateTime? lastRetentionUtc = null;
         var deleted = 0;
+        var humioToken = Logging.ResolveHumioToken(live.Current);
         try
         {
             while (true)
@@ -67,6 +68,15 @@ public static class Program
                 {
                     var config = live.Current;
                     levelSwitch.MinimumLevel = LevelOf(config.LogLevel);
+                    // Sending errors to Humio can be switched off, or its token changed, while running.
+                    if (Logging.ResolveHumioToken(config) is var token && token != humioToken)
+                    {
+                        humioToken = token;
+                        var old = Log.Logger;
+                        Log.Logger = Logging.Create("LogTrawler", version, config, levelSwitch);
+                        (old as IDisposable)?.Dispose();
+                        Log.Information("Sending errors to Humio {State}", token is null ? "switched off" : "switched on");
+                    }
                     foreach (var failed in runs.Where(r => r.IsFaulted))
                         Log.Error(failed.Exception, "A collection run failed");
                     runs.RemoveAll(r => r.IsCompleted);

@@ -98,18 +98,22 @@ public sealed class FileSourceTests : IDisposable
     {
         string Line(string text) => DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) + " ERROR " + text + "\n";
         var file = Write("app.log", Line("one") + Line("two"));
-        var source = SourceFactory.Create(Config(FileFormat.Generic, "", false, [file]));
+        var source = SourceFactory.Create(Config(FileFormat.Generic, "", false, [file + "*"]));
         var store = new MemoryStore();
         var collector = new SourceCollector(store, new MemoryCheckpointStore());
 
         var first = await collector.PollAsync(source, 1, 30, default);
         Write("app.log", Line("three"), append: true);
         var second = await collector.PollAsync(source, 1, 30, default);
+        // Rotation renames the file; it is followed, not read again.
+        File.Move(file, file + ".1");
+        Write("app.log.1", Line("four"), append: true);
+        var third = await collector.PollAsync(source, 1, 30, default);
 
         Assert.Null(first.Error);
-        Assert.Equal((2, 1), (first.Stored, second.Stored));
-        Assert.Equal(new[] { "one", "two", "three" }, store.Records.Select(r => r.Message.Split(' ').Last()));
-        Assert.Equal(3, store.Records.Select(r => r.Key).Distinct().Count());
+        Assert.Equal((2, 1, 1), (first.Stored, second.Stored, third.Stored));
+        Assert.Equal(new[] { "one", "two", "three", "four" }, store.Records.Select(r => r.Message.Split(' ').Last()));
+        Assert.Equal(4, store.Records.Select(r => r.Key).Distinct().Count());
     }
 
     [Theory]

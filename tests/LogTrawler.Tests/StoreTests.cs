@@ -55,6 +55,20 @@ public sealed class StoreTests : IDisposable
         Assert.Equal((null, null, null, null), (bare.Channel, bare.EventId, bare.FilePath, bare.Offset));
     }
 
+    [Fact]
+    public async Task LongRecordsAreStoredCutToTheLimits()
+    {
+        using var store = new SqliteLogStore(Folder("s"), false, true);
+        var line = new string('x', 100_020);
+        var r = Rec("k", Day1, "src", LogSeverity.Error, null, line);
+        r.RawText = line;
+        await store.AppendAsync([r]);
+
+        var back = (await store.SearchAsync(new LogFilter())).Records.Single();
+        Assert.Equal((RecordLimits.MaxMessageChars + 15, RecordLimits.MaxRawChars + 15), (back.Message.Length, back.RawText.Length));
+        Assert.EndsWith("... [truncated]", back.Message);
+    }
+
     [Theory]
     [InlineData("none", "", "a,b,c,d")]
     [InlineData("text", "login FAILED", "a,d")]

@@ -413,8 +413,14 @@ public sealed class FileLogSource : ILogSource
         return -1;
     }
 
-    /// <summary>Identity from the source id, the file's creation time and its
-    /// first line (the whole head when no newline has been written yet).</summary>
+    // Off Windows the creation time follows the last change rather than the birth, so the inode
+    // (Mono.Posix's UnixFileInfo), which stays with the file across writes and renames, stands in.
+    private static readonly Type? UnixFileInfo = Environment.OSVersion.Platform == PlatformID.Unix
+        ? Type.GetType("Mono.Unix.UnixFileInfo, Mono.Posix, Version=4.0.0.0, Culture=neutral, PublicKeyToken=0738eb9f132ed756") : null;
+
+    /// <summary>Identity from the source id, the file's creation time (its inode
+    /// off Windows) and its first line (the whole head when no newline has been
+    /// written yet).</summary>
     private string ComputeUid(FileInfo fi, byte[] head, int bom, string enc)
     {
         var end = FirstLineEnd(head, bom, enc);
@@ -422,8 +428,10 @@ public sealed class FileLogSource : ILogSource
         if (end < 0) end = head.Length;
         using var sha = SHA256.Create();
         // The source id is part of the seed, so two sources reading the same file keep apart keys;
-        // the creation time separates files whose first lines are the same.
-        var seed = Encoding.UTF8.GetBytes($"{_config.Id}|{fi.CreationTimeUtc.Ticks}|")
+        // the creation time (or inode) separates files whose first lines are the same.
+        var born = UnixFileInfo is null ? fi.CreationTimeUtc.Ticks
+            : Convert.ToInt64(UnixFileInfo.GetProperty("Inode")!.GetValue(Activator.CreateInstance(UnixFileInfo, fi.FullName)));
+        var seed = Encoding.UTF8.GetBytes($"{_config.Id}|{born}|")
             .Concat(head.Skip(bom).Take(Math.Max(0, end - bom)))
             .ToArray();
         // Only the first 8 bytes of the hash are kept, giving a 16-character lowercase hex uid.

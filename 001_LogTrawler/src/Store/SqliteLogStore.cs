@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.IO.Compression;
 using System.Text;
+using LogTrawler.Sources;
 using Microsoft.Data.Sqlite;
 using Serilog;
 
@@ -102,8 +103,8 @@ public sealed class SqliteLogStore : ILogStore
                         cmd.Parameters.AddWithValue("@channel", (object?)r.Channel ?? DBNull.Value);
                         cmd.Parameters.AddWithValue("@eventId", (object?)r.EventId ?? DBNull.Value);
                         cmd.Parameters.AddWithValue("@provider", (object?)r.Provider ?? DBNull.Value);
-                        cmd.Parameters.AddWithValue("@message", r.Message ?? "");
-                        cmd.Parameters.AddWithValue("@raw", r.RawText ?? "");
+                        cmd.Parameters.AddWithValue("@message", LogNormalizer.Truncate(r.Message, RecordLimits.MaxMessageChars));
+                        cmd.Parameters.AddWithValue("@raw", LogNormalizer.Truncate(r.RawText, RecordLimits.MaxRawChars));
                         cmd.Parameters.AddWithValue("@file", (object?)r.FilePath ?? DBNull.Value);
                         cmd.Parameters.AddWithValue("@offset", (object?)r.Offset ?? DBNull.Value);
                         cmd.Parameters.AddWithValue("@key", r.Key ?? "");
