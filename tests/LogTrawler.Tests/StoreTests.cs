@@ -188,7 +188,7 @@ public sealed class StoreTests : IDisposable
         var csv = Path.Combine(_root, "out.csv");
         Assert.Equal(2, await store.ExportCsvAsync(filter, csv, 10));
         var text = File.ReadAllText(csv);
-        Assert.StartsWith("time,level,source,host,provider,channel,event id,message\r\n2024-03-02 10:00:00.000,Error,s1,SQL01,ErrorLog,,,", text);
+        Assert.StartsWith("time (UTC),level,source,host,provider,channel,event id,message\r\n2024-03-02 10:00:00.000,Error,s1,SQL01,ErrorLog,,,", text);
         Assert.EndsWith("\"Login failed for user 'bob'.\r\nReason: \"\"x\"\", y\"\r\n", text);
         Assert.Equal(1, await store.ExportCsvAsync(filter, csv, 1));
 

@@ -251,7 +251,7 @@ public sealed class SqliteLogStore : ILogStore
         var written = 0L;
         // With a byte order mark, so Excel reads the text as UTF-8, and CRLF line ends on every system.
         using var w = new StreamWriter(csvPath, false, new UTF8Encoding(true)) { NewLine = "\r\n" };
-        w.WriteLine("time,level,source,host,provider,channel,event id,message");
+        w.WriteLine("time (UTC),level,source,host,provider,channel,event id,message");
         foreach (var r in Rows(filter, 0, maxRows, ct))
         {
             w.WriteLine(string.Join(",",

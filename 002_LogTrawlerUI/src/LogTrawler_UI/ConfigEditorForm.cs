@@ -246,7 +246,8 @@ sealed class ConfigEditorForm : Form
 
     private static GroupBox Box(string title, params Control[] children)
     {
-        var stack = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink };
+        // Placed below the caption, which it would otherwise cover.
+        var stack = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, Location = new Point(10, 20) };
         stack.Controls.AddRange(children);
         var group = new GroupBox { Text = title, AutoSize = true, MinimumSize = new Size(720, 0), Padding = new Padding(10, 6, 10, 8), Margin = new Padding(0, 0, 0, 10) };
         group.Controls.Add(stack);

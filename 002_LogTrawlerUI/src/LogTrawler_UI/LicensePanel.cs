@@ -88,9 +88,7 @@ internal sealed class LicensePanel : UserControl
         _activate.Click += async (_, _) => await ActivateAsync();
         _trial.Click += async (_, _) => await StartTrialAsync();
         _import.Click += async (_, _) => await ImportAsync();
-        // UseShellExecute is required on .NET Core and later to open a URL in the default browser;
-        // without it Process.Start tries to run the URL as an executable and throws.
-        _buy.Click += (_, _) => Process.Start(new ProcessStartInfo(BuyUrl) { UseShellExecute = true });
+        _buy.Click += (_, _) => OpenUrl(BuyUrl);
 
         RefreshState();
     }
@@ -111,19 +109,8 @@ internal sealed class LicensePanel : UserControl
         const string dataNote = "What LogTrawler sends off this computer: (1) to the SOLMEVIO licensing server, when you start a trial, activate a key, or about every 12 hours to confirm the license is still valid: the license key, your email address (trial and activation), a hashed machine id, the product name and version. (2) If \"Send unexpected errors to SOLMEVIO for support\" is ticked in Settings (it is by default), program error messages (never the logs LogTrawler collects) go to SOLMEVIO's support log service, tagged with the product, version and computer name. Nothing else leaves this computer: the logs you collect stay in the Store folder on this computer. You can untick (2) in Settings at any time.";
         var dataNoteLabel = Note(dataNote, new Padding(0, 2, 0, 6));
 
-        var body = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, AutoSize = true, Dock = DockStyle.Fill, WrapContents = false };
-        body.Controls.AddRange([links, dataNoteLabel]);
-
-        var box = new GroupBox
-        {
-            Text = "About and privacy",
-            AutoSize = true,
-            Width = 500,
-            Padding = new Padding(10),
-            Margin = new Padding(0, 10, 0, 0),
-        };
-        box.Controls.Add(body);
-
+        var box = Group("About and privacy", links, dataNoteLabel);
+        box.Margin = new Padding(0, 10, 0, 0);
         return box;
     }
 
@@ -154,9 +141,9 @@ internal sealed class LicensePanel : UserControl
     /// <summary>A titled box whose children are stacked top to bottom.</summary>
     private static GroupBox Group(string title, params Control[] children)
     {
-        // TopDown with WrapContents off keeps every child in one column however tall the box
-        // grows; AutoSize lets the group size itself to fit them.
-        var body = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, AutoSize = true, Dock = DockStyle.Fill, WrapContents = false };
+        // TopDown with WrapContents off keeps every child in one column; the column sits below the
+        // caption undocked, since a docked one stops the AutoSize group from sizing to it.
+        var body = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, WrapContents = false, Location = new Point(10, 20) };
         body.Controls.AddRange(children);
         var box = new GroupBox
         {
@@ -177,6 +164,7 @@ internal sealed class LicensePanel : UserControl
         {
             AutoSize = true,
             FlowDirection = FlowDirection.LeftToRight,
+            WrapContents = false,
             Margin = new Padding(0, 3, 0, 3),
         };
         // The minimum width of 150 lines up the text boxes of stacked rows, whatever the caption

@@ -44,7 +44,7 @@ internal sealed class SourcesPanel : UserControl
         Padding = new Padding(8);
 
         _list.Columns.Add("Name", 200);
-        _list.Columns.Add("Kind", 80);
+        _list.Columns.Add("Kind", 100);
         _list.Columns.Add("Enabled", 70);
         _list.Columns.Add("State", 80);
         _list.Columns.Add("Last poll", 150);
