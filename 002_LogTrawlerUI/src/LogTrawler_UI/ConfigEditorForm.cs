@@ -244,9 +244,10 @@ sealed class ConfigEditorForm : Form
         return row;
     }
 
-    private static GroupBox Box(string title, params Control[] children)
+    internal static GroupBox Box(string title, params Control[] children)
     {
-        // Placed below the caption, which it would otherwise cover.
+        // Placed below the caption, which it would otherwise cover: padding applies only to docked
+        // children, and a docked one stops the box from sizing to it.
         var stack = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, Location = new Point(10, 20) };
         stack.Controls.AddRange(children);
         var group = new GroupBox { Text = title, AutoSize = true, MinimumSize = new Size(720, 0), Padding = new Padding(10, 6, 10, 8), Margin = new Padding(0, 0, 0, 10) };

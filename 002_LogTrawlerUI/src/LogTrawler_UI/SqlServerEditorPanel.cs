@@ -270,14 +270,11 @@ internal sealed class SqlServerEditorPanel : UserControl
 
     private static Label Hint(string text) => new() { Text = text, AutoSize = true, MaximumSize = new(640, 0), ForeColor = SystemColors.GrayText, Margin = new(0, 0, 0, 6) };
 
+    /// <summary>The Settings page's titled group, a little narrower.</summary>
     private static GroupBox Box(string title, params Control[] children)
     {
-        // Placed below the caption: padding applies only to docked children, and a docked one stops
-        // the box from sizing to it.
-        var stack = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, Location = new(10, 20) };
-        stack.Controls.AddRange(children);
-        var group = new GroupBox { Text = title, AutoSize = true, MinimumSize = new(700, 0), Padding = new(10, 6, 10, 8), Margin = new(0, 0, 0, 10) };
-        group.Controls.Add(stack);
+        var group = ConfigEditorForm.Box(title, children);
+        group.MinimumSize = new(700, 0);
         return group;
     }
 
