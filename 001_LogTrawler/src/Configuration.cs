@@ -255,10 +255,8 @@ public static class ConfigLoader
             Directory.CreateDirectory(Path.GetDirectoryName(path)!);
             File.WriteAllText(path, Serialize(LogTrawlerConfigDefaults.Create()));
         }
-        catch (UnauthorizedAccessException ex)
+        catch (Exception ex) when (ex is UnauthorizedAccessException or IOException)
         {
-            // Only access-denied errors are caught; other IO errors propagate to the LiveConfig
-            // constructor.
             Log.Warning(ex, "Could not write the default config to {Path}", path);
         }
     }

@@ -33,7 +33,7 @@ public static class JsonStore
             // Missing, locked or malformed files all return null; callers cannot tell these cases
             // apart.
             if (!File.Exists(path)) return null;
-            using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+            using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
             return JsonSerializer.Deserialize<T>(stream, Options);
         }
         catch (Exception ex) when (ex is IOException or JsonException or UnauthorizedAccessException)

@@ -62,6 +62,7 @@ public sealed class FileSourceTests : IDisposable
     [InlineData(FileFormat.Csv, "", false, "# export\nDate;Level;Message;User\n2026-01-05 10:00:00;Error;csv msg;bob\n", "2026-01-05 10:00:00", LogSeverity.Error, "csv msg (User=bob)", null, null, 0L)]
     [InlineData(FileFormat.Csv, "ssis-text", false, "#Fields: event,computer,starttime,message\nOnWarning,SRV1,2026-01-05 10:00:00,ssis msg\n", "2026-01-05 10:00:00", LogSeverity.Warning, "ssis msg (computer=SRV1)", null, null, 0L)]
     [InlineData(FileFormat.Logfmt, "", false, "time=\"2026-01-05T10:00:00\" level=error msg=\"logfmt msg\" component=web\n", "2026-01-05 10:00:00", LogSeverity.Error, "logfmt msg  component=web", null, "web", 0L)]
+    [InlineData(FileFormat.Logfmt, "", false, "time=\"2026-01-05T10:00:00\" dir=\"C:\\logs\" level=error msg=\"logfmt msg\"\n", "2026-01-05 10:00:00", LogSeverity.Error, "logfmt msg  dir=C:\\logs", null, null, 0L)]
     [InlineData(FileFormat.Syslog, "", false, "<11>Jan  5 10:00:00 host1 sshd[123]: 3164 msg\n", "2026-01-05 10:00:00", LogSeverity.Error, "3164 msg", "syslog", "host1/sshd", 0L)]
     [InlineData(FileFormat.Syslog, "", false, "<165>1 2026-01-05T10:00:00.003Z host2 app 1 ID47 - 5424 msg\n", "2026-01-05T10:00:00.003Z", LogSeverity.Information, "5424 msg", "syslog", "host2/app", 0L)]
     [InlineData(FileFormat.W3c, "iis-ftp", false, "#Fields: date time c-ip cs-method sc-status\n2026-01-05 10:00:00 10.0.0.1 USER 331\n", "2026-01-05T10:00:00Z", LogSeverity.Information, "c-ip=10.0.0.1 cs-method=USER sc-status=331", null, null, 0L)]
@@ -69,7 +70,7 @@ public sealed class FileSourceTests : IDisposable
     [InlineData(FileFormat.HttpErr, "", false, ErrHead + "2026-01-05 10:00:00 10.0.0.1 5000 10.0.0.2 80 HTTP/1.1 GET /x - 503 1 AppOffline Pool1\n", "2026-01-05T10:00:00Z", LogSeverity.Error, "GET /x 503 AppOffline from 10.0.0.1 (Pool1)", "HTTP.sys", "AppOffline", 0L)]
     [InlineData(FileFormat.WindowsFirewall, "", false, FwHead + "2026-01-05 10:00:00 DROP TCP 10.0.0.1 10.0.0.2 5000 445 52 S 1 0 8192 - - - RECEIVE\n", "2026-01-05 10:00:00", LogSeverity.Warning, "DROP TCP 10.0.0.1:5000 -> 10.0.0.2:445 RECEIVE", "Windows Firewall", "TCP", 0L)]
     [InlineData(FileFormat.DhcpServer, "", false, DhcpHead + "14,01/05/26,10:00:00,NACK,10.0.0.6,,AABBCCDDEEFF\n", "2026-01-05 10:00:00", LogSeverity.Error, "NACK (ID=14, IP Address=10.0.0.6, MAC Address=AABBCCDDEEFF)", "DHCP Server", null, 14L)]
-    [InlineData(FileFormat.AccessLog, "nginx-access", false, "10.0.0.1 - bob [05/Jan/2026:10:00:00 +0100] \"GET /x HTTP/1.1\" 404 512 \"-\" \"curl/8\"\n", "2026-01-05T09:00:00Z", LogSeverity.Warning, "GET /x HTTP/1.1 404 512 bytes from 10.0.0.1 (bob)", "access log", null, 404L)]
+    [InlineData(FileFormat.AccessLog, "nginx-access", false, "10.0.0.1 - bob [05/Jan/2026:10:00:00 +0100] \"GET /x HTTP/1.1\" 404 512 \"-\" \"curl/8\"\n", "2026-01-05T09:00:00Z", LogSeverity.Warning, "GET /x HTTP/1.1 404 512 bytes from 10.0.0.1 (bob)  \"-\" \"curl/8\"", "access log", "curl/8", 404L)]
     [InlineData(FileFormat.SerilogText, "", false, "2026-01-05 10:00:00.123 +01:00 [ERR] serilog msg\nSystem.Exception: x\n", "2026-01-05T09:00:00.123Z", LogSeverity.Error, "serilog msg\nSystem.Exception: x", null, null, 0L)]
     [InlineData(FileFormat.NLogText, "", true, "2026-01-05 10:00:00.1234|WARN|My.Logger|nlog msg\nstack line\n", "2026-01-05 10:00:00.1234", LogSeverity.Warning, "nlog msg\nstack line", null, "My.Logger", 0L)]
     [InlineData(FileFormat.Log4NetText, "", false, "2026-01-05 10:00:00,123 [12] ERROR My.Logger - log4net msg\n", "2026-01-05 10:00:00.123", LogSeverity.Error, "log4net msg", null, "My.Logger", 0L)]
@@ -78,6 +79,7 @@ public sealed class FileSourceTests : IDisposable
     [InlineData(FileFormat.SsrsLog, "", false, "ReportServer!DefaultDomain_13!11dc!01/05/2026-10:00:00:: e ERROR: ssrs msg\ncontinued\n", "2026-01-05 10:00:00", LogSeverity.Error, "ssrs msg\ncontinued", "Reporting Services", "ReportServer", 0L)]
     [InlineData(FileFormat.SsasLog, "", false, "(1/5/2026 10:00:00 AM) Message: ssas msg (Source: C:\\x\\msmdsrv.log, Type: 3, Category: 289, Event ID: 0xC1210003)\n", "2026-01-05 10:00:00", LogSeverity.Error, "ssas msg", "Analysis Services", "category 289", 3240165379L)]
     [InlineData(FileFormat.SqlSetupLog, "", false, "(01) 2026-01-05 10:00:00 Slp: Error result: -2068052377\n", "2026-01-05 10:00:00", LogSeverity.Error, "Error result: -2068052377", "SQL Server Setup", "Slp", 0L)]
+    [InlineData(FileFormat.SqlSetupLog, "", false, "(01) 2026-01-05 10:00:00 Slp: Setup failed, error code: 0x84B40000\n", "2026-01-05 10:00:00", LogSeverity.Error, "Setup failed, error code: 0x84B40000", "SQL Server Setup", "Slp", 0L)]
     [InlineData(FileFormat.CmTrace, "", false, "<![LOG[multi\nline]LOG]!><time=\"10:00:00.000+480\" date=\"01-05-2026\" component=\"Comp2\" context=\"\" type=\"2\" thread=\"1\" file=\"\">\n", "2026-01-05T18:00:00Z", LogSeverity.Warning, "multi\nline", "CMTrace", "Comp2", 0L)]
     public void EachFormatIsCollected(FileFormat format, string preset, bool utc, string text, string time,
         LogSeverity level, string message, string? provider, string? channel, long eventId)
@@ -129,6 +131,14 @@ public sealed class FileSourceTests : IDisposable
             Write(name, "2026-01-05 10:00:00 INFO " + name + "\n");
         var records = Poll(Source(FileFormat.Generic, paths: Path.Combine(_dir, pattern)), null).Records;
         Assert.Equal(expected.Split(' '), records.Select(r => Path.GetFileName(r.FilePath)).OrderBy(n => n, StringComparer.Ordinal));
+    }
+
+    [Fact]
+    public void RelativeWildcardMatchesTheCurrentFolder()
+    {
+        var expanded = GlobExpander.Expand("*.dll");
+        Assert.False(expanded.BaseMissing);
+        Assert.Contains(expanded.Files, f => Path.GetFileName(f) == "LogTrawler.Tests.dll");
     }
 
     [Fact]

@@ -244,8 +244,12 @@ public static class FileFormatParsers
         try
         {
             foreach (Match m in LogfmtPair.Matches(line))
-                pairs.Add(new KeyValuePair<string, string>(m.Groups["k"].Value,
-                    m.Groups["q"].Success ? Regex.Unescape(m.Groups["q"].Value.Replace("\\\"", "\"")) : m.Groups["v"].Value));
+            {
+                // A backslash that is no escape (a Windows path) keeps the value as written.
+                var quoted = m.Groups["q"].Value.Replace("\\\"", "\"");
+                try { quoted = Regex.Unescape(quoted); } catch (ArgumentException) { }
+                pairs.Add(new KeyValuePair<string, string>(m.Groups["k"].Value, m.Groups["q"].Success ? quoted : m.Groups["v"].Value));
+            }
         }
         catch (Exception ex) when (ex is RegexMatchTimeoutException or ArgumentException) { }
         return pairs;
@@ -585,10 +589,12 @@ public static class FileFormatParsers
         message.Append(" from ").Append(m.Groups["host"].Value);
         if (m.Groups["user"].Value is not ("-" or "") and var user) message.Append(" (").Append(user).Append(')');
 
-        // Anything after the fixed fields is kept; its first quoted value names the client.
+        // Anything after the fixed fields is kept; the first quoted value after the user agent (Traefik's router),
+        // else the user agent, names the client.
         var extra = m.Groups["extra"].Value.Trim();
-        if (extra.Length > 0) message.Append("  ").Append(extra);
-        string? agent = null;
+        var kept = l.Substring(m.Groups["bytes"].Index + m.Groups["bytes"].Length).Trim();
+        if (kept.Length > 0) message.Append("  ").Append(kept);
+        string? agent = m.Groups["agent"].Value is not ("-" or "") and var userAgent ? userAgent : null;
         var quoted = Regex.Matches(extra, "\"([^\"]*)\"").Cast<Match>().Select(q => q.Groups[1].Value).ToList();
         if (quoted.Count > 0 && quoted[0] is not "-") agent = quoted[0];
 
@@ -697,6 +703,7 @@ public static class FileFormatParsers
         RegexOptions.Compiled | RegexOptions.CultureInvariant, RegexTimeout);
 
     private static readonly Regex SetupError = new(@"\b(error|exception|failed|failure|fatal)\b", RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.CultureInvariant);
+    private static readonly Regex SetupZeroErrors = new(@"error code: 0\b|\b0 error", RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.CultureInvariant);
     private static readonly Regex SetupWarning = new(@"\b(warning|warn|retry|retrying|reboot required|restart required)\b", RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.CultureInvariant);
 
     public static ParsedEntry ParseSqlSetup(string entry, bool assumeUtc)
@@ -707,7 +714,7 @@ public static class FileFormatParsers
         var msg = WithRest(m.Groups["msg"].Value, entry);
         // "error code: 0" is how Setup reports success; match the word "error" and then rule out the zero forms.
         var body = m.Groups["msg"].Value;
-        var level = SetupError.IsMatch(body) && !body.Contains("error code: 0", StringComparison.OrdinalIgnoreCase) && !body.Contains("0 error", StringComparison.OrdinalIgnoreCase)
+        var level = SetupError.IsMatch(body) && !SetupZeroErrors.IsMatch(body)
             ? LogSeverity.Error : SetupWarning.IsMatch(body) ? LogSeverity.Warning : LogSeverity.Information;
         return new ParsedEntry(ParseTime(m.Groups["time"].Value, assumeUtc), level, msg, Provider: "SQL Server Setup",
             EventId: null, Channel: m.Groups["channel"].Value.Trim());

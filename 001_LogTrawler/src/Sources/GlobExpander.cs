@@ -66,7 +66,10 @@ namespace LogTrawler.Sources
                     // its top-level files (non-recursive — avoids surprises).
                     if (File.Exists(pattern)) result.Files.Add(Path.GetFullPath(pattern));
                     else if (Directory.Exists(pattern))
+                    {
                         result.Files.AddRange(Directory.EnumerateFiles(pattern, "*", Simple));
+                        result.Files.Sort(StringComparer.OrdinalIgnoreCase);
+                    }
                     else { result.BaseMissing = true; result.BaseError = "not found"; }
                     return result;
                 }
@@ -78,6 +81,8 @@ namespace LogTrawler.Sources
                 var baseDir = root;
                 var firstWild = Array.FindIndex(segments, HasWildcard);
                 for (var i = 0; i < firstWild; i++) baseDir = Path.Combine(baseDir, segments[i]);
+                // A relative pattern with a wildcard in its first segment is matched in the current folder.
+                if (baseDir.Length == 0) baseDir = ".";
                 if (!Directory.Exists(baseDir))
                 {
                     result.BaseMissing = true; result.BaseError = "folder not found or not reachable: " + baseDir; return result;

@@ -97,7 +97,7 @@ public async Task<SourceBatch> ReadAsync(string? checkpoint,int maxRecords,Cance
    _lastRun[stream.Name]=(now,result.HasMore);
    line.State="Ok";line.Message=result.Note;line.LastOkUtc=now;line.RecordsLastPoll=result.Records.Count;
   }
-  catch(OperationCanceledException){throw;}catch(SqlStreamSkippedException e){line.State="Skipped";line.Message="Skipped: "+e.Message;ran=attempts; // not counted as a round that ran
+  catch(OperationCanceledException){_lastRun.Remove(stream.Name);throw;}catch(SqlStreamSkippedException e){line.State="Skipped";line.Message="Skipped: "+e.Message;ran=attempts; // not counted as a round that ran
   }catch(SourceException e) when(e.Kind==SourceErrorKind.Unreachable){_lastRun.Remove(stream.Name);throw;} // the instance itself: the batch fails
   catch(SourceException e) when(e.Kind==SourceErrorKind.NotFound){line.State="Skipped";line.Message="Skipped: not available on this server ("+e.Message+")";ran=attempts;} // missing on this build: not counted as a round that ran
   catch(SourceException e){SourceException ex=e.Kind==SourceErrorKind.AccessDenied
