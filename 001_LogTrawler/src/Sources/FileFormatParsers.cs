@@ -251,7 +251,7 @@ public static class FileFormatParsers
                 pairs.Add(new KeyValuePair<string, string>(m.Groups["k"].Value, m.Groups["q"].Success ? quoted : m.Groups["v"].Value));
             }
         }
-        catch (Exception ex) when (ex is RegexMatchTimeoutException or ArgumentException) { }
+        catch (RegexMatchTimeoutException) { }
         return pairs;
     }
 
