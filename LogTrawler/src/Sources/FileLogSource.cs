@@ -30,7 +30,7 @@ public sealed class FileLogSource : ILogSource
     /// file at the same path and size cannot pass for the remembered one.</summary>
     private const int TailBytes = 64;
 
-    private static readonly TimeSpan Forget = TimeSpan.FromDays(30);
+    private static readonly TimeSpan ForgetAfter = TimeSpan.FromDays(30);
     private static readonly JsonSerializerOptions Json = new() { WriteIndented = false };
 
     /// <summary>One logical entry: the first line's start offset, the offset
@@ -46,7 +46,7 @@ public sealed class FileLogSource : ILogSource
     }
 
     private readonly SourceConfig _config;
-    private readonly FileSourceSettings _s;
+    private readonly FileSourceSettings _settings;
     private readonly Func<DateTime> _clock;
     private readonly Regex? _lineStart;
     private readonly string _host;
@@ -54,12 +54,12 @@ public sealed class FileLogSource : ILogSource
     public FileLogSource(SourceConfig config, Func<DateTime>? clock = null)
     {
         _config = config;
-        _s = FileFormatCatalog.Effective(config.Files);
+        _settings = FileFormatCatalog.Effective(config.Files);
         _clock = clock ?? (() => DateTime.UtcNow);
-        _lineStart = BuildLineStart(_s);
+        _lineStart = BuildLineStart(_settings);
         _host = !string.IsNullOrWhiteSpace(config.Host)
             ? config.Host.Trim()
-            : HostFromPaths(_s.Paths);
+            : HostFromPaths(_settings.Paths);
     }
 
     public string SourceId => _config.Id;
@@ -116,9 +116,9 @@ public sealed class FileLogSource : ILogSource
     {
         try
         {
-            var healthyPaths = 0;
+            var filesFound = 0;
             var problems = new List<string>();
-            foreach (var raw in _s.Paths.Where(p => !string.IsNullOrWhiteSpace(p)))
+            foreach (var raw in _settings.Paths.Where(p => !string.IsNullOrWhiteSpace(p)))
             {
                 var expanded = GlobExpander.Expand(raw);
                 if (expanded.BaseMissing)
@@ -127,8 +127,7 @@ public sealed class FileLogSource : ILogSource
                     continue;
                 }
 
-                // This counts files found, not paths, though the name suggests paths.
-                healthyPaths += expanded.Files.Count;
+                filesFound += expanded.Files.Count;
                 // a full open+close of a handful of files proves readability —
                 // no read handle is parked for the caller to wait out
                 foreach (var sample in expanded.Files.Take(3))
@@ -142,9 +141,9 @@ public sealed class FileLogSource : ILogSource
             }
 
             // Fails only when there are problems and no file was found at all.
-            if (problems.Count > 0 && healthyPaths == 0)
+            if (problems.Count > 0 && filesFound == 0)
                 return new SourceTestResult(false, string.Join("; ", problems));
-            return new SourceTestResult(true, $"{healthyPaths} file(s) found" +
+            return new SourceTestResult(true, $"{filesFound} file(s) found" +
                 (problems.Count > 0 ? "; " + string.Join("; ", problems) : "."));
         }
         catch (Exception ex) { return new SourceTestResult(false, ex.Message); }
@@ -167,7 +166,7 @@ public sealed class FileLogSource : ILogSource
         var candidates = new List<FileInfo>();
         var warnings = new List<string>();
         var missingPaths = 0;
-        var paths = _s.Paths.Where(p => !string.IsNullOrWhiteSpace(p)).ToList();
+        var paths = _settings.Paths.Where(p => !string.IsNullOrWhiteSpace(p)).ToList();
         foreach (var raw in paths)
         {
             var expanded = GlobExpander.Expand(raw);
@@ -214,7 +213,7 @@ public sealed class FileLogSource : ILogSource
         }
 
         // state for files not seen for 30 days is forgotten
-        cp.Files.RemoveAll(f => new DateTime(f.SeenTicks, DateTimeKind.Utc) < now - Forget);
+        cp.Files.RemoveAll(f => new DateTime(f.SeenTicks, DateTimeKind.Utc) < now - ForgetAfter);
 
         var nextCheckpoint = Serialize(cp);
         return new SourceBatch
@@ -277,10 +276,10 @@ public sealed class FileLogSource : ILogSource
             // first sight of a file: on the first run a file last written before
             // the lookback window starts at its end; otherwise it is read from
             // its start
-            var floor = _s.InitialLookbackHours;
+            var lookbackHours = _settings.InitialLookbackHours;
             // A lookback of zero or less turns this off, so every new file is read from its start
             // even on the first run.
-            var mature = floor > 0 && fi.LastWriteTimeUtc < now.AddHours(-floor);
+            var mature = lookbackHours > 0 && fi.LastWriteTimeUtc < now.AddHours(-lookbackHours);
             if (firstRun && mature)
                 state.Offset = length;
             state.ChangedTicks = now.Ticks;
@@ -324,7 +323,7 @@ public sealed class FileLogSource : ILogSource
         var (enc, bom, head) = DetectEncoding(fs);
         // At least one second of idle time is required even when IdleFlushSeconds is zero or
         // negative.
-        var idle = SafeWriteTime(fi) <= now - TimeSpan.FromSeconds(Math.Max(1, _s.IdleFlushSeconds));
+        var idle = SafeWriteTime(fi) <= now - TimeSpan.FromSeconds(Math.Max(1, _settings.IdleFlushSeconds));
 
         // a short file still being written with no complete first line has no
         // stable identity yet; wait until it has one or has gone idle
@@ -375,7 +374,7 @@ public sealed class FileLogSource : ILogSource
     {
         // The tail never reaches back into the BOM; for example, an offset of 40 in a UTF-8 file
         // with a 3-byte BOM hashes 37 bytes.
-        var len = (int)Math.Min((long)TailBytes, Math.Max(0, s.Offset - s.Bom));
+        var len = (int)Math.Min(TailBytes, Math.Max(0, s.Offset - s.Bom));
         if (len == 0) { s.TailLen = 0; s.TailHash = ""; return; }
         var bytes = ReadAt(fs, s.Offset - len, len);
         if (bytes is null) { s.TailLen = 0; s.TailHash = ""; return; }
@@ -466,14 +465,14 @@ public sealed class FileLogSource : ILogSource
         // Idle is measured from ChangedTicks, the last time length or mtime changed, not from the
         // wall clock of this read.
         var idleFlush = new DateTime(st.ChangedTicks, DateTimeKind.Utc)
-            <= now - TimeSpan.FromSeconds(Math.Max(1, _s.IdleFlushSeconds));
+            <= now - TimeSpan.FromSeconds(Math.Max(1, _settings.IdleFlushSeconds));
         if (start < usable)
         {
             // With more bytes in the file but no newline anywhere in this 4 MiB chunk, the chunk
             // is emitted as one entry; otherwise the offset could never advance and the file would
             // stall on every poll.
-            var floor = moreInFile && entries.Count == 0;   // a >4 MiB line: never wedge
-            if (idleFlush || floor)
+            var noNewlineInChunk = moreInFile && entries.Count == 0;   // a >4 MiB line: never wedge
+            if (idleFlush || noNewlineInChunk)
             {
                 entries.Add((start, usable, Decode(enc, buf, start, usable)));
                 usableEnd = usable;
@@ -483,7 +482,7 @@ public sealed class FileLogSource : ILogSource
 
         // header discovery before emission so the header lines are recognised
         // in the same batch
-        var csv = FileFormatCatalog.IsCsv(_s.Format);
+        var csv = FileFormatCatalog.IsCsv(_settings.Format);
         if (csv && st.W3cFields is null)
         {
             var header = FindCsvHeader(fs, st, enc);
@@ -499,7 +498,7 @@ public sealed class FileLogSource : ILogSource
             var line = e.Text;
             // A line is a directive when it is a comment or blank line in W3C or CSV formats, or,
             // for CSV, when no header is known yet or the line lies before the header's end.
-            var asDirective = (FileFormatCatalog.IsW3c(_s.Format) || csv)
+            var asDirective = (FileFormatCatalog.IsW3c(_settings.Format) || csv)
                 && (line.StartsWith('#') || string.IsNullOrWhiteSpace(line))
                 || csv && (st.W3cFields is null || st.Offset + e.Start < st.HeaderEnd);
             if (asDirective)
@@ -534,7 +533,7 @@ public sealed class FileLogSource : ILogSource
             else hasPendingTail = true;                            // a line may be mid-write
         }
 
-        if (st.W3cFields is null && FileFormatCatalog.IsW3c(_s.Format))
+        if (st.W3cFields is null && FileFormatCatalog.IsW3c(_settings.Format))
             st.W3cFields = FindW3cFields(fs, st, enc);
 
         var cutEnd = st.Offset;
@@ -548,7 +547,7 @@ public sealed class FileLogSource : ILogSource
             if (entry.Directive)
             {
                 var dline = entry.Text.ToString();
-                if (dline.StartsWith("#Fields:", StringComparison.OrdinalIgnoreCase) && (FileFormatCatalog.IsW3c(_s.Format) || csv))
+                if (dline.StartsWith("#Fields:", StringComparison.OrdinalIgnoreCase) && (FileFormatCatalog.IsW3c(_settings.Format) || csv))
                     st.W3cFields = dline;         // a later #Fields: line replaces the earlier one
             }
             else
@@ -595,7 +594,7 @@ public sealed class FileLogSource : ILogSource
             if (!IsNewline(buf, i, st.Enc)) continue;
             var line = Decode(enc, buf, start, i);
             var end = st.Bom + i + unit;
-            if (FileFormatParsers.LooksLikeCsvHeader(line, _s.Delimiter))
+            if (FileFormatParsers.LooksLikeCsvHeader(line, _settings.Delimiter))
                 return (line.Trim(), end);
             // Only the first non-blank, non-comment line is kept as the fallback header.
             if (firstPlain is null && line.Trim().Length > 0 && !line.TrimStart().StartsWith('#'))
@@ -622,42 +621,42 @@ public sealed class FileLogSource : ILogSource
     private LogRecord MakeRecord(FileInfo fi, FileState st, Entry e, long absOffset, DateTime now)
     {
         var raw = e.Text.ToString();
-        var fields = st.W3cFields is not null && FileFormatCatalog.IsW3c(_s.Format)
+        var fields = st.W3cFields is not null && FileFormatCatalog.IsW3c(_settings.Format)
             ? LogNormalizer.ParseW3cFields(st.W3cFields) : null;
         // one bad line is one record, never a dead poll
-        ParsedEntry e2;
-        try { e2 = _s.Format switch
+        ParsedEntry parsed;
+        try { parsed = _settings.Format switch
         {
             FileFormat.IisW3c when fields is not null => LogNormalizer.ParseW3cLine(raw, fields),
-            FileFormat.W3c when fields is not null => FileFormatParsers.ParseW3cGeneric(raw, fields, _s.AssumeUtc),
-            FileFormat.WindowsFirewall when fields is not null => FileFormatParsers.ParseFirewall(raw, fields, _s.AssumeUtc),
+            FileFormat.W3c when fields is not null => FileFormatParsers.ParseW3cGeneric(raw, fields, _settings.AssumeUtc),
+            FileFormat.WindowsFirewall when fields is not null => FileFormatParsers.ParseFirewall(raw, fields, _settings.AssumeUtc),
             FileFormat.HttpErr when fields is not null => FileFormatParsers.ParseHttpErr(raw, fields),
             FileFormat.IisW3c or FileFormat.W3c or FileFormat.WindowsFirewall or FileFormat.HttpErr
                 => new ParsedEntry(null, LogSeverity.Unknown, raw, null, null, null),
-            FileFormat.Csv when st.W3cFields is not null => FileFormatParsers.ParseCsvLine(raw, st.W3cFields, _s),
-            FileFormat.DhcpServer when st.W3cFields is not null => FileFormatParsers.ParseDhcpLine(raw, st.W3cFields, _s),
-            FileFormat.SerilogText => LogNormalizer.ParseSerilogText(raw, _s.AssumeUtc),
-            FileFormat.Clef => LogNormalizer.ParseClef(raw, _s.AssumeUtc),
+            FileFormat.Csv when st.W3cFields is not null => FileFormatParsers.ParseCsvLine(raw, st.W3cFields, _settings),
+            FileFormat.DhcpServer when st.W3cFields is not null => FileFormatParsers.ParseDhcpLine(raw, st.W3cFields, _settings),
+            FileFormat.SerilogText => LogNormalizer.ParseSerilogText(raw, _settings.AssumeUtc),
+            FileFormat.Clef => LogNormalizer.ParseClef(raw, _settings.AssumeUtc),
             FileFormat.SqlErrorLog => ParseSqlError(raw, st),
-            FileFormat.SqlAgentLog => SqlLogParsing.ParseAgentLogEntry(raw, _s.AssumeUtc),
-            FileFormat.JsonLines => FileFormatParsers.ParseJsonLine(raw, _s),
-            FileFormat.Pattern => FileFormatParsers.ParsePattern(raw, _lineStart!, _s.AssumeUtc, _s.TimeFormat),
-            FileFormat.NLogText => FileFormatParsers.ParseNLog(raw, _s.AssumeUtc),
-            FileFormat.Log4NetText => FileFormatParsers.ParseLog4Net(raw, _s.AssumeUtc),
-            FileFormat.Syslog => FileFormatParsers.ParseSyslog(raw, _s.AssumeUtc, now),
-            FileFormat.Logfmt => FileFormatParsers.ParseLogfmt(raw, _s),
-            FileFormat.AccessLog => FileFormatParsers.ParseAccessLog(raw, _s.AssumeUtc),
-            FileFormat.SsrsLog => FileFormatParsers.ParseSsrs(raw, _s.AssumeUtc),
-            FileFormat.SsasLog => FileFormatParsers.ParseSsas(raw, _s.AssumeUtc),
-            FileFormat.SqlSetupLog => FileFormatParsers.ParseSqlSetup(raw, _s.AssumeUtc),
-            FileFormat.CmTrace => FileFormatParsers.ParseCmTrace(raw, _s.AssumeUtc),
-            _ => LogNormalizer.ParseGeneric(raw, _s.AssumeUtc),
+            FileFormat.SqlAgentLog => SqlLogParsing.ParseAgentLogEntry(raw, _settings.AssumeUtc),
+            FileFormat.JsonLines => FileFormatParsers.ParseJsonLine(raw, _settings),
+            FileFormat.Pattern => FileFormatParsers.ParsePattern(raw, _lineStart!, _settings.AssumeUtc, _settings.TimeFormat),
+            FileFormat.NLogText => FileFormatParsers.ParseNLog(raw, _settings.AssumeUtc),
+            FileFormat.Log4NetText => FileFormatParsers.ParseLog4Net(raw, _settings.AssumeUtc),
+            FileFormat.Syslog => FileFormatParsers.ParseSyslog(raw, _settings.AssumeUtc, now),
+            FileFormat.Logfmt => FileFormatParsers.ParseLogfmt(raw, _settings),
+            FileFormat.AccessLog => FileFormatParsers.ParseAccessLog(raw, _settings.AssumeUtc),
+            FileFormat.SsrsLog => FileFormatParsers.ParseSsrs(raw, _settings.AssumeUtc),
+            FileFormat.SsasLog => FileFormatParsers.ParseSsas(raw, _settings.AssumeUtc),
+            FileFormat.SqlSetupLog => FileFormatParsers.ParseSqlSetup(raw, _settings.AssumeUtc),
+            FileFormat.CmTrace => FileFormatParsers.ParseCmTrace(raw, _settings.AssumeUtc),
+            _ => LogNormalizer.ParseGeneric(raw, _settings.AssumeUtc),
         }; }
         catch (Exception ex) when (ex is ArgumentException or FormatException or OverflowException or InvalidOperationException or RegexMatchTimeoutException)
-        { e2 = new ParsedEntry(null, LogSeverity.Unknown, raw, null, null, null); }
+        { parsed = new ParsedEntry(null, LogSeverity.Unknown, raw, null, null, null); }
 
         // an entry with no timestamp sorts with its predecessor, not at file mtime
-        var time = e2.TimeUtc is { } t ? (st.LastEntryTicks = t.Ticks, t).Item2
+        var time = parsed.TimeUtc is { } t ? (st.LastEntryTicks = t.Ticks, t).Item2
             : st.LastEntryTicks > 0 ? new DateTime(st.LastEntryTicks, DateTimeKind.Utc)
             : fi.LastWriteTimeUtc;
 
@@ -666,12 +665,12 @@ public sealed class FileLogSource : ILogSource
             TimeUtc = time,
             SourceId = _config.Id,
             Host = _host,
-            Level = e2.Level,
-            Message = e2.Message,
+            Level = parsed.Level,
+            Message = parsed.Message,
             RawText = raw,
-            Provider = e2.Provider,
-            Channel = e2.Channel,
-            EventId = e2.EventId,
+            Provider = parsed.Provider,
+            Channel = parsed.Channel,
+            EventId = parsed.EventId,
             FilePath = fi.FullName,
             Offset = absOffset,
             // <fileuid>.<gen>.<offset>; gen bumps when the file's contents
@@ -685,7 +684,7 @@ public sealed class FileLogSource : ILogSource
     private ParsedEntry ParseSqlError(string raw, FileState st)
     {
         var carry = st.SqlCarry;
-        var parsed = SqlLogParsing.ParseErrorLogEntry(raw, _s.AssumeUtc, ref carry);
+        var parsed = SqlLogParsing.ParseErrorLogEntry(raw, _settings.AssumeUtc, ref carry);
         st.SqlCarry = carry;
         return parsed;
     }
@@ -723,16 +722,14 @@ public sealed class FileLogSource : ILogSource
         var pairs = Math.Min(head.Length, 128) / 2;
         if (pairs >= 4)
         {
-            var zeroOdd = 0; var zeroEven = 0;
+            var zeroAtEven = 0; var zeroAtOdd = 0;
             for (var i = 0; i < pairs; i++)
             {
-                // head[2*i] is the even byte; the names count it as odd, the way the checks below
-                // use them.
-                if (head[2 * i] == 0) zeroOdd++;
-                if (head[2 * i + 1] == 0) zeroEven++;
+                if (head[2 * i] == 0) zeroAtEven++;
+                if (head[2 * i + 1] == 0) zeroAtOdd++;
             }
-            if (zeroEven >= pairs * 0.6 && zeroOdd == 0) return ("utf16le", 0);
-            if (zeroOdd >= pairs * 0.6 && zeroEven == 0) return ("utf16be", 0);
+            if (zeroAtOdd >= pairs * 0.6 && zeroAtEven == 0) return ("utf16le", 0);
+            if (zeroAtEven >= pairs * 0.6 && zeroAtOdd == 0) return ("utf16be", 0);
         }
         return ("utf8", 0);
     }
