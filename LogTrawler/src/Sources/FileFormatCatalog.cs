@@ -48,16 +48,16 @@ public static class FileFormatCatalog
         // With no preset stored, the same instance is returned rather than a copy. A caller that
         // changes the result therefore changes the stored settings.
         if (string.IsNullOrWhiteSpace(s.Preset)) return s;
-        // Find never returns null, because it ends at All[0]. That means i can be a general entry
+        // Find never returns null, because it ends at All[0]. That means info can be a general entry
         // that was reached through the fallback rather than the stored key.
-        var i = Find(s.Format, s.Preset);
+        var info = Find(s.Format, s.Preset);
         // When the resolved entry is not a preset, the stored settings pass through untouched, the
         // same instance as in the empty-preset case.
-        if (!i.IsPreset) return s;
+        if (!info.IsPreset) return s;
         // From here a new object is always built. Paths, Format, LineStartRegex, Delimiter and the
         // timing values are copied from the user as they stand; the preset's path is not filled
         // in. AssumeUtc is an OR, so a preset with Utc set forces UTC and the user cannot turn it
-        // off, while a user's true always survives. The five text fields go through own, so they
+        // off, while a user's true always survives. The five text fields go through UserOrPreset, so they
         // are never null in the result: when both the user's value and the preset's are blank the
         // field becomes "". For example, stored java settings with an empty Pattern and TimeField
         // "when" come out with the java regex and TimeField "when".
@@ -65,11 +65,11 @@ public static class FileFormatCatalog
         {
             Paths = s.Paths, Format = s.Format, LineStartRegex = s.LineStartRegex,
             IdleFlushSeconds = s.IdleFlushSeconds, InitialLookbackHours = s.InitialLookbackHours,
-            AssumeUtc = s.AssumeUtc || i.Utc, Delimiter = s.Delimiter,
+            AssumeUtc = s.AssumeUtc || info.Utc, Delimiter = s.Delimiter,
             Preset = s.Preset,
-            Pattern = own(s.Pattern, i.Pattern), TimeFormat = own(s.TimeFormat, i.TimeFormat),
-            TimeField = own(s.TimeField, i.TimeField), LevelField = own(s.LevelField, i.LevelField),
-            MessageField = own(s.MessageField, i.MessageField)
+            Pattern = UserOrPreset(s.Pattern, info.Pattern), TimeFormat = UserOrPreset(s.TimeFormat, info.TimeFormat),
+            TimeField = UserOrPreset(s.TimeField, info.TimeField), LevelField = UserOrPreset(s.LevelField, info.LevelField),
+            MessageField = UserOrPreset(s.MessageField, info.MessageField)
         };
     }
 
@@ -81,7 +81,7 @@ public static class FileFormatCatalog
     public static bool IsCsv(FileFormat f) => f is FileFormat.Csv or FileFormat.DhcpServer;
 
     /// <summary>Values the user typed win; an empty field takes the preset's value.</summary>
-    internal static string own(string own, string preset) => string.IsNullOrWhiteSpace(own) ? (preset ?? "") : own;
+    internal static string UserOrPreset(string user, string preset) => string.IsNullOrWhiteSpace(user) ? (preset ?? "") : user;
 
     /// <summary>
     /// General formats, shown first in the log-format picker.

@@ -1,21 +1,21 @@
 namespace LogTrawler.Sources;
 
-/// <summary>One entry in the file-format picker (see <see cref="FileFormats.All"/>).</summary>
-/// <param name="Key">Stable identifier: the <see cref="FileFormat"/> name for built-ins, a guid for
-/// presets. Stored as the source's format string and resolved back through <see cref="FileFormats.Resolve"/>.</param>
+/// <summary>One entry in the file-format picker (see <see cref="FileFormatCatalog.All"/>).</summary>
+/// <param name="Key">Stable identifier: the <see cref="FileFormat"/> name for built-ins, a short name for
+/// presets. Stored as the source's format string and resolved back through <see cref="FileFormatCatalog.Find"/>.</param>
 /// <param name="Format">Which reader drives it.</param>
 /// <param name="Label">What the picker shows.</param>
 /// <param name="SuggestedPath">Path filled in by default; empty when the built-in cannot guess well.</param>
 /// <param name="Note">One-line guidance shown next to the picker.</param>
 public sealed record FileFormatInfo(string Key, FileFormat Format, string Label, string SuggestedPath, string Note)
 {
-    /// <summary>Regex with named groups <c>ts</c> and <c>msg</c> (plus <c>int</c>/<c>sev</c>) — unset for the grid readers.</summary>
+    /// <summary>Regex with named groups <c>time</c> and <c>message</c> (plus <c>level</c>, <c>channel</c>, <c>eventid</c>) — unset for the grid readers.</summary>
     public string? Pattern { get; init; }
 
-    /// <summary>A single .NET format turning <c>ts</c> into a time — unset for auto-detection.</summary>
+    /// <summary>A single .NET format turning <c>time</c> into a time — unset for auto-detection.</summary>
     public string? TimeFormat { get; init; }
 
-    /// <summary>Column holding the time (<see cref="FileFormat.Csv"/> / <see cref="FileFormat.W3CExtended"/>) — unset for the first one that parses.</summary>
+    /// <summary>Column holding the time (<see cref="FileFormat.Csv"/> / <see cref="FileFormat.W3c"/>) — unset for the first one that parses.</summary>
     public string? TimeField { get; init; }
 
     /// <summary>Column holding the level, when the level column is not in the built-in vocabulary.</summary>
@@ -29,7 +29,7 @@ public sealed record FileFormatInfo(string Key, FileFormat Format, string Label,
 
     /// <summary>
     /// <see cref="Key"/> is the enum name only for the built-ins — which include this very entry
-    /// (<c>"Regex"</c> is a <see cref="FileFormat"/> value), hence the comparison rather than
+    /// (<c>"CmTrace"</c> is a <see cref="FileFormat"/> value), hence the comparison rather than
     /// deriving the flag from <see cref="Format"/>.
     /// </summary>
     public bool IsPreset => Key != Format.ToString();

@@ -272,8 +272,8 @@ public static class FileFormatParsers
         var rest = string.Join(" ", pairs.Where(p => !used.Contains(p.Key))
             .Select(p => p.Value.Contains(' ') ? $"{p.Key}=\"{p.Value}\"" : $"{p.Key}={p.Value}"));
         var summary = message is null ? rest : rest.Length > 0 ? message + "  " + rest : message;
-        var provider = Get("", new[] { "logger", "component", "providerName", "module", "caller" });
-        return new ParsedEntry(ts, level == LogSeverity.Unknown ? LogSeverity.Information : level, summary, Channel: provider);
+        var channel = Get("", new[] { "logger", "component", "providerName", "module", "caller" });
+        return new ParsedEntry(ts, level == LogSeverity.Unknown ? LogSeverity.Information : level, summary, Channel: channel);
 
         // The value of the first configured key present, or of the first default key when none is configured.
         string? Get(string? configured, params string[] names)
@@ -450,28 +450,28 @@ public static class FileFormatParsers
             EventId: null, Channel: V("protocol") == "-" ? null : V("protocol"));
     }
 
-    // ---------- HTTP.sys error log (http.errlog) and HTTPERR ----------
+    // ---------- HTTP.sys error log (HTTPERR) ----------
 
     public static ParsedEntry ParseHttpErr(string line, string[] fields)
     {
         // HTTP.sys writes its timestamps in UTC.
         var values = line.TrimEnd('\r').Split(' ');
         var status = Get("sc-status");
-        var substatus = Get("s-reason") ?? "";
+        var reason = Get("s-reason") ?? "";
         var message = new StringBuilder();
         if (Get("cs-method") is { } method) message.Append(method).Append(' ');
         if (Get("cs-uri") is { } uri) message.Append(uri).Append(' ');
         if (status is not null) message.Append(status).Append(' ');
-        message.Append(substatus);                     // the reason phrase, e.g. General_Failure
+        message.Append(reason);                        // the reason phrase, e.g. General_Failure
         if (Get("c-ip") is { } ip) message.Append(" from ").Append(ip);
-        if (Get("s-queuename") is { } site) message.Append(" (").Append(site).Append(')');
+        if (Get("s-queuename") is { } queueName) message.Append(" (").Append(queueName).Append(')');
 
         // Internal timer timeouts are not what a DBA is looking for at 3am.
-        var level = substatus.StartsWith("Timer_", StringComparison.OrdinalIgnoreCase) ? LogSeverity.Information
+        var level = reason.StartsWith("Timer_", StringComparison.OrdinalIgnoreCase) ? LogSeverity.Information
             : int.TryParse(status, NumberStyles.None, CultureInfo.InvariantCulture, out var code) && code >= 500
                 ? LogSeverity.Error : LogSeverity.Warning;
         return new ParsedEntry(W3cTime(fields, values, assumeUtc: true), level, message.ToString().Trim(), Provider: "HTTP.sys",
-            EventId: null, Channel: substatus.Length > 0 ? substatus : null);
+            EventId: null, Channel: reason.Length > 0 ? reason : null);
 
         string? Get(string name) => W3cValue(fields, values, name);
     }

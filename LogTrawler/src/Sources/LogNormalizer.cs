@@ -110,8 +110,8 @@ namespace LogTrawler.Sources
         {
             DateTime? ts = null;
 
-            var firstLine = entry.IndexOf('\n');
-            var head = firstLine < 0 ? entry : entry.Substring(0, firstLine);
+            var newlineAt = entry.IndexOf('\n');
+            var head = newlineAt < 0 ? entry : entry.Substring(0, newlineAt);
             var msg = head;
 
             var m = LeadingTimestamp.Match(head);
@@ -150,17 +150,17 @@ namespace LogTrawler.Sources
         /// </summary>
         public static ParsedEntry ParseSerilogText(string entry, bool assumeUtc)
         {
-            var firstLine = entry.IndexOf('\n');
+            var newlineAt = entry.IndexOf('\n');
             // The carriage return is stripped before matching because the regex anchors at $, and
             // a trailing \r would break the match on CRLF files.
-            var head = (firstLine < 0 ? entry : entry.Substring(0, firstLine)).TrimEnd('\r');
+            var head = (newlineAt < 0 ? entry : entry.Substring(0, newlineAt)).TrimEnd('\r');
             var m = SerilogLine.Match(head);
             if (!m.Success) return ParseGeneric(entry, assumeUtc);
 
             var msg = m.Groups["msg"].Value;
             // Continuation lines (typically the exception) are appended after a single newline so
             // multi-line entries stay one message.
-            if (firstLine >= 0) msg += "\n" + entry.Substring(firstLine + 1).TrimEnd();
+            if (newlineAt >= 0) msg += "\n" + entry.Substring(newlineAt + 1).TrimEnd();
 
             return new ParsedEntry(
                 ParseTimestamp(m.Groups["ts"].Value, assumeUtc),
