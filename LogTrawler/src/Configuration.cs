@@ -56,7 +56,7 @@ public sealed class SourceConfig
     public string Name { get; set; } = "";
 
     /// <summary>"EventLog", "FileShare" or "SqlServer".</summary>
-    public string Kind { get; set; } = "EventLog";
+    public string Kind { get; set; } = SourceKinds.EventLog;
 
     public bool Enabled { get; set; } = true;
     /// <summary>Where it comes from: left empty, the machine behind the source.
@@ -170,7 +170,7 @@ public static class LogTrawlerConfigDefaults
             {
                 Id = "local-" + channel.ToLowerInvariant(),
                 Name = "This computer - " + channel,
-                Kind = "EventLog",
+                Kind = SourceKinds.EventLog,
                 EventLog = { Channel = channel }
             });
         }
@@ -323,12 +323,12 @@ public static class ConfigValidator
 
             switch (source.Kind)
             {
-                case "EventLog":
+                case SourceKinds.EventLog:
                     if (string.IsNullOrWhiteSpace(source.EventLog.Channel)) errors.Add($"'{label}' has no Event Log channel.");
                     if (source.EventLog.InitialLookbackHours < 0) errors.Add($"'{label}': the lookback cannot be negative.");
                     break;
 
-                case "FileShare":
+                case SourceKinds.FileShare:
                     // A list with only blank entries counts as having no path.
                     if (source.Files.Paths.Count == 0 || source.Files.Paths.All(string.IsNullOrWhiteSpace))
                         errors.Add($"'{label}' has no file path.");
@@ -368,7 +368,7 @@ public static class ConfigValidator
                         errors.Add($"'{label}': the delimiter must be one character, or the word tab.");
                     break;
 
-                case "SqlServer":
+                case SourceKinds.SqlServer:
                     var sql = source.Sql;
                     if (string.IsNullOrWhiteSpace(sql.Instance)) errors.Add($"'{label}' has no SQL Server instance.");
                     if (sql.Auth == SqlAuthMode.SqlLogin && string.IsNullOrWhiteSpace(sql.UserName))

@@ -106,13 +106,13 @@ public sealed class CollectionEngine
 
                 if (!source.Enabled)
                 {
-                    status.State = "Disabled";
+                    status.State = SourceStates.Disabled;
                     continue;
                 }
 
                 // A source that was re-enabled goes back to Pending until its first poll reports.
-                if (status.State == "Disabled")
-                    status.State = "Pending";
+                if (status.State == SourceStates.Disabled)
+                    status.State = SourceStates.Pending;
 
                 if (_running.Contains(source.Id))
                     continue;
@@ -237,7 +237,7 @@ public sealed class CollectionEngine
                 //bad query, a connection drop, a missing path). Keep the last known
                 //state but stop claiming it is healthy - the source error above
                 //explains why nothing was read.
-                foreach (var stream in status.Streams.Where(s => s.State == "Ok"))
+                foreach (var stream in status.Streams.Where(s => s.State == SourceStates.Ok))
                     stream.Message = "Not read: the source failed (see the source error).";
             }
             if (r.Stored > 0)
@@ -250,7 +250,7 @@ public sealed class CollectionEngine
 
             if (r.Error is { } error)
             {
-                status.State = "Error";
+                status.State = SourceStates.Error;
                 status.LastError = error.Message;
                 status.ErrorKind = error.Kind;
                 status.ConsecutiveFailures++;
@@ -265,7 +265,7 @@ public sealed class CollectionEngine
             {
                 // Warnings alone do not count as a failure. The source still resets its failure
                 // count and returns to its normal interval.
-                status.State = r.Warnings.Count > 0 ? "Warning" : "Ok";
+                status.State = r.Warnings.Count > 0 ? SourceStates.Warning : SourceStates.Ok;
                 status.LastSuccessUtc = now;
                 status.LastError = null;
                 status.ErrorKind = null;

@@ -115,8 +115,8 @@ public sealed class SourceCollector
             {
                 // A stream matches on its Stream value only. RecordsLastPoll adds up across every
                 // batch of the same poll.
-                existing.State = s.State == "Pending" ? existing.State : s.State;
-                existing.Message = s.State == "Pending" ? existing.Message : s.Message;
+                existing.State = s.State == SourceStates.Pending ? existing.State : s.State;
+                existing.Message = s.State == SourceStates.Pending ? existing.Message : s.Message;
                 existing.LastOkUtc = s.LastOkUtc ?? existing.LastOkUtc;
                 existing.RecordsLastPoll += s.RecordsLastPoll;
             }

@@ -10,9 +10,9 @@ public static class SourceFactory
     /// </summary>
     public static ILogSource Create(SourceConfig config, CredentialProtector? protector = null) => config.Kind switch
     {
-        "EventLog" => new EventLogSource(config, new SessionEventLogBackendFactory(protector ?? new CredentialProtector())),
-        "FileShare" => new FileLogSource(config),
-        "SqlServer" => new SqlServerSource(config, new SqlClientQueryRunnerFactory(protector ?? new CredentialProtector())),
+        SourceKinds.EventLog => new EventLogSource(config, new SessionEventLogBackendFactory(protector ?? new CredentialProtector())),
+        SourceKinds.FileShare => new FileLogSource(config),
+        SourceKinds.SqlServer => new SqlServerSource(config, new SqlClientQueryRunnerFactory(protector ?? new CredentialProtector())),
         _ => throw new NotSupportedException($"Unknown source kind '{config.Kind}'.")
     };
 }

@@ -18,7 +18,7 @@ public sealed class SourceStatus
     public string Kind { get; set; } = "";
 
     /// <summary>Pending until the source has been polled.</summary>
-    public string State { get; set; } = "Pending";
+    public string State { get; set; } = SourceStates.Pending;
 
     /// <summary>
     /// LastPollUtc moves on every attempt while LastSuccessUtc moves only on success; the gap

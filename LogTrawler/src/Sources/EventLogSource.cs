@@ -40,7 +40,7 @@ public sealed class EventLogSource : ILogSource
 
     public string SourceId => _config.Id;
     public string Name => _config.Name;
-    public string Kind => "EventLog";
+    public string Kind => SourceKinds.EventLog;
 
     /// <summary>
     /// Blank, loopback names and this machine's own name all count as local, so each spelling maps

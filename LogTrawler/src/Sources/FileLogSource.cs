@@ -64,7 +64,7 @@ public sealed class FileLogSource : ILogSource
 
     public string SourceId => _config.Id;
     public string Name => _config.Name;
-    public string Kind => "FileShare";
+    public string Kind => SourceKinds.FileShare;
 
     /// <summary>Resolves the entry-start regex: a built-in format's pattern, the
     /// user's hand-written one, or null where every line stands alone.</summary>

@@ -18,7 +18,7 @@ public SqlServerSource(SourceConfig config,ISqlQueryRunnerFactory factory,Func<D
  _config=config;_factory=factory;_clock=clock??(()=>DateTime.UtcNow);_streams=BuildStreams(config.Sql.Streams);
 _messages=messages??new SqlMessageCatalog(null);}
 
-public string SourceId=>_config.Id;public string Name=>_config.Name;public string Kind=>"SqlServer";
+public string SourceId=>_config.Id;public string Name=>_config.Name;public string Kind=>SourceKinds.SqlServer;
 
 /// <summary>Which streams are switched on, in a fixed order (the health lines use that order).</summary>
 internal static List<SqlStream> BuildStreams(SqlStreams flags)=>new SqlStream[]{
