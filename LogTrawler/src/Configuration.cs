@@ -128,7 +128,7 @@ public sealed class SqlServerSettings
     /// <summary>Connect with read-only application intent (for a replica).</summary>
     public bool ReadOnlyIntent { get; set; }
     /// <summary>
-    /// Default is three streams; validation rejects 0 or any bit outside 0x3FF.
+    /// Default is three streams; validation rejects 0 or any bit outside <see cref="SqlStreams.All"/>.
     /// </summary>
     public SqlStreams Streams { get; set; } = SqlStreams.ErrorLog | SqlStreams.AgentErrorLog | SqlStreams.AgentJobHistory;
     public int InitialLookbackHours { get; set; } = 24;
@@ -375,7 +375,7 @@ public static class ConfigValidator
                         errors.Add($"'{label}': a SQL login needs a user name.");
                     if (sql.Auth == SqlAuthMode.SqlLogin && string.IsNullOrEmpty(sql.PasswordProtected))
                         errors.Add($"'{label}': a SQL login needs a password.");
-                    if (sql.Streams == 0 || (sql.Streams & ~(SqlStreams)0x3FF) != 0)
+                    if (sql.Streams == 0 || (sql.Streams & ~SqlStreams.All) != 0)
                         errors.Add($"'{label}': pick at least one valid SQL Server stream.");
                     if (sql.Streams.HasFlag(SqlStreams.AuditFiles) && string.IsNullOrWhiteSpace(sql.AuditPath))
                         errors.Add($"'{label}': the AuditFiles stream needs the audit file path (with a * in the file name).");
@@ -383,7 +383,7 @@ public static class ConfigValidator
                         && !string.IsNullOrWhiteSpace(sql.AuditPath) && !sql.AuditPath.Contains('*'))
                         errors.Add($"'{label}': the audit path needs a file name pattern with a * (for example D:\\Audit\\Server_*.sqlaudit).");
                     // these streams scan whole files on the server every pass
-                    if (source.PollSeconds is >= 5 and < 300 && (sql.Streams & ~(SqlStreams)0b100011) == 0 && sql.Streams != 0)
+                    if (source.PollSeconds is >= 5 and < 300 && (sql.Streams & ~(SqlStreams.ErrorLog | SqlStreams.AgentErrorLog | SqlStreams.DefaultTrace)) == 0 && sql.Streams != 0)
                         errors.Add($"'{label}': only the error log and default trace streams are ticked, which are read at most every 5 minutes (they scan whole files on the server). Set the poll interval to 0 or at least 300 seconds.");
                     if (sql.InitialLookbackHours < 0) errors.Add($"'{label}': the lookback cannot be negative.");
                     if (sql.ConnectTimeoutSeconds is < 1 or > 300) errors.Add($"'{label}': the connect timeout must be between 1 and 300 seconds.");

@@ -51,14 +51,14 @@ public sealed class CredentialProtector
         if (string.IsNullOrWhiteSpace(protectedBase64)) return null;
         try
         {
-            var entropyBytes = ProtectedData.Unprotect(Convert.FromBase64String(protectedBase64), Entropy, DataProtectionScope.LocalMachine);
+            var plainBytes = ProtectedData.Unprotect(Convert.FromBase64String(protectedBase64), Entropy, DataProtectionScope.LocalMachine);
             try
             {
-                return Encoding.UTF8.GetString(entropyBytes);
+                return Encoding.UTF8.GetString(plainBytes);
             }
             finally
             {
-                CryptographicOperations.ZeroMemory(entropyBytes);
+                CryptographicOperations.ZeroMemory(plainBytes);
             }
         }
         catch (Exception ex) when (ex is CryptographicException or FormatException)

@@ -53,7 +53,7 @@ public sealed class SqliteLogStore : ILogStore
     private readonly string _folder;
     private readonly bool _fullTextSearch;
     // Appends and retention from this process take turns; another process waits on SQLite's lock.
-    private readonly SemaphoreSlim _write = new(1, 1);
+    private readonly SemaphoreSlim _writeLock = new(1, 1);
 
     static SqliteLogStore() => SQLitePCL.Batteries_V2.Init();
 
@@ -69,7 +69,7 @@ public sealed class SqliteLogStore : ILogStore
     public async Task<int> AppendAsync(IReadOnlyList<LogRecord> records, CancellationToken ct = default)
     {
         EnsureWritable();
-        await _write.WaitAsync(ct);
+        await _writeLock.WaitAsync(ct);
         try
         {
             return await Task.Run(() =>
@@ -118,7 +118,7 @@ public sealed class SqliteLogStore : ILogStore
         }
         finally
         {
-            _write.Release();
+            _writeLock.Release();
         }
     }
 
@@ -184,7 +184,7 @@ public sealed class SqliteLogStore : ILogStore
         EnsureWritable();
         // The same cut-off SourceCollector applies to new records: whole days, at least one kept.
         var cutoff = nowUtc.Date.AddDays(-Math.Max(1, keepDays));
-        await _write.WaitAsync(ct);
+        await _writeLock.WaitAsync(ct);
         try
         {
             var deleted = 0;
@@ -207,7 +207,7 @@ public sealed class SqliteLogStore : ILogStore
         }
         finally
         {
-            _write.Release();
+            _writeLock.Release();
         }
     }
 
@@ -262,7 +262,7 @@ public sealed class SqliteLogStore : ILogStore
         return written;
     }, ct);
 
-    public void Dispose() => _write.Dispose();
+    public void Dispose() => _writeLock.Dispose();
 
     /// <summary>
     /// The matching records, newest first, from the newest day file down. Skip is carried from
