@@ -203,17 +203,17 @@ internal sealed partial class ErrorLogStream : SqlStream
         // entry is still taken, so two records go out.
         int take = Math.Max(1, max - rows.Count); // keep room for the gap row
         bool more = candidates.Count > take;
-        foreach (var kv in candidates.Take(take))
+        foreach (var row in candidates.Take(take))
         {
-            rows.Add(ToRecord(ctx, kv, ref carry));
-            last = kv;
+            rows.Add(ToRecord(ctx, row, ref carry));
+            last = row;
         }
         // when sp_readerrorlog was first used; kept for 24 h so xp_ is not retried on every read
         long? keepSp = _useSp ? _spSinceTicks : null;
         // only a fully read log is done: an xp_enumerrorlogs cursor that moved past a batch would
         // miss its unread rows
-        long? noted = more ? null : statedNow?.Item1;
-        string? notedDate = more ? null : statedNow?.Item2;
+        long? noted = more ? null : statedNow?.Size;
+        string? notedDate = more ? null : statedNow?.Date;
         string? cur = null;
         if (last is not null)
             cur = Ser(new ErrorLogCheckpoint { T = last.Time.Ticks, N = last.Ord, H = last.Hash, Carry = carry, Sp = keepSp,
@@ -264,7 +264,7 @@ internal sealed partial class ErrorLogStream : SqlStream
             return null;
         }
     }
-    (long, string)? _enumNow;
+    (long Size, string Date)? _enumNow;
     TimeSpan _log0Took;
     /// <summary>The wait before the next xp_readerrorlog, set from how long the last read took.</summary>
     TimeSpan _xpInterval = SlowStreamInterval;

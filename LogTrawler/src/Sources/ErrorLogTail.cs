@@ -56,7 +56,7 @@ internal static class ErrorLogTail
         var ends = new List<int>();
         long prevT = state is null ? -1 : cp.T;
         int prevN = cp.N;
-        (DateTime Time, string Proc, int Level, int Text)? cur = null;
+        (DateTime Time, string Proc, int Level, int TextStart)? cur = null;
         for (int at = 0; at <= whole; )
         {
             int next = at < whole ? text.IndexOf('\n', at) + 1 : whole;
@@ -67,7 +67,7 @@ internal static class ErrorLogTail
             {
                 int ord = c.Time.Ticks == prevT ? prevN + 1 : 0;
                 (prevT, prevN) = (c.Time.Ticks, ord);
-                rows.Add(ErrorLogStream.MakeRow(c.Time, c.Proc, text[c.Text..at], c.Level, ord, agent));
+                rows.Add(ErrorLogStream.MakeRow(c.Time, c.Proc, text[c.TextStart..at], c.Level, ord, agent));
                 ends.Add(at);
             }
             if (at == whole) break;

@@ -54,7 +54,7 @@ public static class SqlConnectionProbe
 
             using (var runner = factory.Create(settings))
             {
-                var b = await runner.QueryAsync(new SqlQuery("Server.Info",
+                var rows = await runner.QueryAsync(new SqlQuery("Server.Info",
                         "\r\nSELECT CAST(SERVERPROPERTY('MachineName') AS nvarchar(128)) AS MachineName," +
                         "\r\n       CAST(SERVERPROPERTY('InstanceName') AS nvarchar(128)) AS InstanceName," +
                         "\r\n       CAST(SERVERPROPERTY('ProductMajorVersion') AS nvarchar(20)) AS ProductMajorVersion," +
@@ -67,9 +67,9 @@ public static class SqlConnectionProbe
                         "\r\n       GETDATE() AS ServerNow", null), cts.Token)
                     .ConfigureAwait(false);
                 // A server that answers with no rows gets a failure, and Connected is never set.
-                if (b.Count == 0) { result.Failure = "The server returned no version information."; return result; }
+                if (rows.Count == 0) { result.Failure = "The server returned no version information."; return result; }
 
-                var info = SqlServerInfo.FromRow(b[0]);
+                var info = SqlServerInfo.FromRow(rows[0]);
                 result.Connected = true;
                 result.Server = info.HostName;
                 result.Version = info.Version;
@@ -183,7 +183,6 @@ public static class SqlConnectionProbe
         foreach (var stream in streams)
         {
             ct.ThrowIfCancellationRequested();
-            stream.RequiredPermission(info);
             // A stream that does not apply to this server or these settings is reported as Skipped
             // before its permission is judged.
             var whyNot = stream.UnavailableReason(info, settings);

@@ -83,7 +83,7 @@ public async Task<SourceBatch> ReadAsync(string? checkpoint,int maxRecords,Cance
 
   // ran counts the streams actually read. The skip paths below reset it to this value, so skips do
   // not count toward "every stream failed".
-  int attempts=ran++;
+  int ranBefore=ran++;
   // recorded before the read, with the time before the read
   _lastRun[stream.Name]=(now,false);
   try{
@@ -97,9 +97,9 @@ public async Task<SourceBatch> ReadAsync(string? checkpoint,int maxRecords,Cance
    _lastRun[stream.Name]=(now,result.HasMore);
    line.State="Ok";line.Message=result.Note;line.LastOkUtc=now;line.RecordsLastPoll=result.Records.Count;
   }
-  catch(OperationCanceledException){_lastRun.Remove(stream.Name);throw;}catch(SqlStreamSkippedException e){line.State="Skipped";line.Message="Skipped: "+e.Message;ran=attempts; // not counted as a round that ran
+  catch(OperationCanceledException){_lastRun.Remove(stream.Name);throw;}catch(SqlStreamSkippedException e){line.State="Skipped";line.Message="Skipped: "+e.Message;ran=ranBefore; // not counted as a round that ran
   }catch(SourceException e) when(e.Kind==SourceErrorKind.Unreachable){_lastRun.Remove(stream.Name);throw;} // the instance itself: the batch fails
-  catch(SourceException e) when(e.Kind==SourceErrorKind.NotFound){line.State="Skipped";line.Message="Skipped: not available on this server ("+e.Message+")";ran=attempts;} // missing on this build: not counted as a round that ran
+  catch(SourceException e) when(e.Kind==SourceErrorKind.NotFound){line.State="Skipped";line.Message="Skipped: not available on this server ("+e.Message+")";ran=ranBefore;} // missing on this build: not counted as a round that ran
   catch(SourceException e){SourceException ex=e.Kind==SourceErrorKind.AccessDenied
     ?new SourceException(SourceErrorKind.AccessDenied,$"{stream.Name}: permission denied. Needs: {stream.RequiredPermission(info)}. SQL Server said: {e.Message}",e)
     :new SourceException(e.Kind,$"{stream.Name}: {e.Message}",e);

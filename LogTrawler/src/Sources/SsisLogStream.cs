@@ -40,12 +40,11 @@ internal sealed class SsisLogStream : SqlStream {
         string? source = r.Str("source");
         string message = (r.Str("message") ?? "").Trim();
         long? datacode = r.Long("datacode");
-        var body = new System.Text.StringBuilder();
-        body.Append(eventName).Append(" in '").Append(source).Append("': ").Append(message);
+        string body = $"{eventName} in '{source}': {message}";
         string raw = $"id={r.Long("id")}; event={eventName}; computer={r.Str("computer")}; operator={r.Str("operator")}; source={source}; executionid={r.Str("executionid")}; " +
                      $"starttime={ts:yyyy-MM-dd HH:mm:ss}; datacode={datacode}; message={message}";
         // A datacode of 0 is passed on as no message id; null datacode also stays null.
-        return ctx.Record("SsisLog", ts.HasValue ? ctx.Info.ToUtc(ts.Value) : ctx.NowUtc, level, body.ToString(), raw,
+        return ctx.Record("SsisLog", ts.HasValue ? ctx.Info.ToUtc(ts.Value) : ctx.NowUtc, level, body, raw,
             keyPart: "ssis|" + r.Long("id"), channel: source, eventId: datacode is 0 ? null : datacode);
     }
 }

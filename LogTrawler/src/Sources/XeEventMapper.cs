@@ -5,7 +5,7 @@ using System.Xml.Linq;
 namespace LogTrawler.Sources;
 
 /// <summary>
-/// Turns one XE_Event into a log record: its severity, message, database and error number.
+/// Turns one Extended Events event (<see cref="XeEvent"/>) into a log record: its severity, message, database and error number.
 ///
 /// Two details that are easy to mistake for bugs:
 /// - wait_info fires twice per long wait (opcode Begin when it starts, End when it finishes), so
@@ -15,7 +15,7 @@ namespace LogTrawler.Sources;
 /// </summary>
 internal static class XeEventMapper
 {
-    public static LogRecord? Map(SqlStreamContext ctx, string stream, string channelSession,
+    public static LogRecord? Map(SqlStreamContext ctx, string stream, string session,
         XeEvent ev, string rawXml, string keyPart)
     {
         // Names are matched case-insensitively below because the switch runs on the lowercased
