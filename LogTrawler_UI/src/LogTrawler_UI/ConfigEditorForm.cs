@@ -320,7 +320,7 @@ sealed class ConfigEditorForm : Form
         {
             // Uses the folder as typed, not as saved, so the line previews where a changed data
             // folder would put the Store.
-            var folder = AppPaths.StoreFolder(BuildSettings(_working));
+            var folder = AppPaths.StoreFolder(WithSettings(_working));
             if (!Directory.Exists(folder))
             {
                 _storeInfo.Text = $"Store: {folder} (not created yet)";
@@ -340,7 +340,7 @@ sealed class ConfigEditorForm : Form
         }
     }
 
-    private LogTrawlerConfig BuildSettings(LogTrawlerConfig baseConfig)
+    private LogTrawlerConfig WithSettings(LogTrawlerConfig baseConfig)
     {
         var next = Clone(baseConfig);
         next.DataFolder = _dataFolder.Text.Trim();
@@ -367,7 +367,7 @@ sealed class ConfigEditorForm : Form
 
     private void Save()
     {
-        var next = BuildSettings(_working);
+        var next = WithSettings(_working);
 
         // Validation runs on the combined result, so problems in sources are reported here as well
         // as problems in settings.
@@ -410,8 +410,8 @@ sealed class ConfigEditorForm : Form
         if (disposing)
         {
             _statusTimer.Dispose();
-            ((IDisposable)_search).Dispose();
-            ((IDisposable)_sources).Dispose();
+            _search.Dispose();
+            _sources.Dispose();
         }
         base.Dispose(disposing);
     }

@@ -160,7 +160,7 @@ internal sealed class LicensePanel : UserControl
     /// <summary>A caption beside a one-line box.</summary>
     private static FlowLayoutPanel Row(string caption, TextBox box)
     {
-        var children = new FlowLayoutPanel
+        var row = new FlowLayoutPanel
         {
             AutoSize = true,
             FlowDirection = FlowDirection.LeftToRight,
@@ -169,10 +169,10 @@ internal sealed class LicensePanel : UserControl
         };
         // The minimum width of 150 lines up the text boxes of stacked rows, whatever the caption
         // length.
-        children.Controls.Add(new Label { Text = caption, AutoSize = true, MinimumSize = new Size(150, 24), TextAlign = ContentAlignment.MiddleLeft });
-        children.Controls.Add(box);
+        row.Controls.Add(new Label { Text = caption, AutoSize = true, MinimumSize = new Size(150, 24), TextAlign = ContentAlignment.MiddleLeft });
+        row.Controls.Add(box);
 
-        return children;
+        return row;
     }
 
     /// <summary>Track the current license state in the UI.</summary>

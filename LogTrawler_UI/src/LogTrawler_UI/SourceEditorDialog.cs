@@ -60,8 +60,8 @@ internal sealed class SourceEditorDialog : Form
         _original = existing ?? new SourceConfig { Id = Guid.NewGuid().ToString("N")[..12], Kind = kind };
         Result = _original;
 
-        Text = (existing == null ? "Add " : "Edit ") + (kind == "EventLog" ? "Event Log source"
-            : kind == "SqlServer" ? "SQL Server source" : "file source");
+        Text = (existing == null ? "Add " : "Edit ") + (kind == SourceKinds.EventLog ? "Event Log source"
+            : kind == SourceKinds.SqlServer ? "SQL Server source" : "file source");
         Font = SystemFonts.MessageBoxFont ?? Font;
         FormBorderStyle = FormBorderStyle.FixedDialog;
         MaximizeBox = MinimizeBox = false;
@@ -69,7 +69,7 @@ internal sealed class SourceEditorDialog : Form
 
         // The channels are only suggestions; the DropDown style still lets any channel name be
         // typed.
-        foreach (var channel in CommonChannels) _channel.Items.AddRange(new object[] { channel });
+        foreach (var channel in CommonChannels) _channel.Items.Add(channel);
         foreach (var info in FileFormatCatalog.All) _format.Items.Add(new FormatItem(info));
         _format.SelectedIndexChanged += (_, _) => UpdatePathHelp();
         _useSuggested.Click += (_, _) => UseSuggestedPath();
@@ -81,7 +81,7 @@ internal sealed class SourceEditorDialog : Form
 
         // A SQL source shows only its own panel; the name, poll, host and enabled boxes are never
         // added for it, and TryBuild takes those from the panel instead.
-        if (kind == "SqlServer")
+        if (kind == SourceKinds.SqlServer)
         {
             _sql = new SqlServerEditorPanel(protector, sqlFactory);
         }
@@ -89,7 +89,7 @@ internal sealed class SourceEditorDialog : Form
         {
             body.Controls.Add(Line("Name", _name));
         }
-        if (kind == "EventLog")
+        if (kind == SourceKinds.EventLog)
         {
             body.Controls.Add(Line("Computer", _machine));
             body.Controls.Add(Line("Log (channel)", _channel));
@@ -100,7 +100,7 @@ internal sealed class SourceEditorDialog : Form
             body.Controls.Add(_passwordNote);
             body.Controls.Add(Hint("A remote computer is read over RPC with this account (or the service account when blank). It needs the Event Log Readers group on that computer, and Remote Event Log Management allowed through its firewall. Nothing is installed there."));
         }
-        else if (kind == "FileShare")
+        else if (kind == SourceKinds.FileShare)
         {
             body.Controls.Add(Hint(@"File paths, one per line. Wildcards work: * ? and ** for any folders. Local or UNC, e.g.  \\web01\logs\W3SVC1\u_ex*.log  - read with the service account's access."));
             body.Controls.Add(Line("Files", _paths));
@@ -144,12 +144,12 @@ internal sealed class SourceEditorDialog : Form
         // and the fill-docked body gets the rest.
         if (_sql != null) Controls.Add(_sql); else Controls.Add(body);
         Controls.Add(buttons);
-        ScreenFit.Init(this, new Size(kind == "SqlServer" ? 760 : 680, kind == "EventLog" ? 560 : kind == "SqlServer" ? 760 : 700), Size.Empty, owner => OwnerTarget(owner));
+        ScreenFit.Init(this, new Size(kind == SourceKinds.SqlServer ? 760 : 680, kind == SourceKinds.EventLog ? 560 : kind == SourceKinds.SqlServer ? 760 : 700), Size.Empty, OwnerTarget);
         // The body scrolls when the dialog is smaller than its contents.
         body.AutoScroll = true;
         body.AutoSize = false;
 
-        Load_(existing);
+        LoadFrom(existing);
         _sql?.LoadFrom(existing ?? _original);
         // The typed SQL password is cleared whenever the dialog closes, whether by OK or Cancel.
         FormClosed += (_, _) => _sql?.ClearPassword();
@@ -168,7 +168,7 @@ internal sealed class SourceEditorDialog : Form
     /// <summary>Whether the format row holding a box is shown for the selected format.
     /// Internal: for tests.</summary>
     internal bool RowShown(Control box)
-        => this._formatRows.Any(r => r.Row.Contains(box) && r.Show(SelectedFormat));
+        => _formatRows.Any(r => r.Row.Contains(box) && r.Show(SelectedFormat));
 
     private static bool IsFieldFormat(FileFormat f)
         => f is FileFormat.JsonLines or FileFormat.Csv or FileFormat.Logfmt;
@@ -189,7 +189,7 @@ internal sealed class SourceEditorDialog : Form
 
     private static Label Hint(string text) => new() { Text = text, AutoSize = true, MaximumSize = new(620, 0), ForeColor = SystemColors.GrayText, Margin = new(0, 0, 0, 6) };
 
-    private void Load_(SourceConfig? s)
+    private void LoadFrom(SourceConfig? s)
     {
         s ??= _original;
         _name.Text = s.Name;
@@ -266,8 +266,8 @@ internal sealed class SourceEditorDialog : Form
             ? ""
             : "Suggested path (replace 'server' with the server's name and check the folder; the LogTrawler service account needs read access to it):  " + suggestion;
         _formatNote.Text = entry.Note;
-        // Format rows are shown or hidden here alone; it has to run after Load_ sets the format,
-        // which is why Load_ ends by calling it.
+        // Format rows are shown or hidden here alone; it has to run after LoadFrom sets the format,
+        // which is why LoadFrom ends by calling it.
         foreach (var (row, show) in _formatRows) row.Visible = show(entry.Format);
         // The preset's own values are offered as placeholders only, so an empty box is still saved
         // empty and the generic hint returns when a plain format is picked.
@@ -318,7 +318,7 @@ internal sealed class SourceEditorDialog : Form
         copy.Kind = _kind;
         problems = new List<string>();
 
-        if (_kind == "SqlServer")
+        if (_kind == SourceKinds.SqlServer)
         {
             _sql!.ApplyTo(copy);
             problems.AddRange(_sql.Problems());
@@ -331,20 +331,20 @@ internal sealed class SourceEditorDialog : Form
             copy.Host = _host.Text.Trim();
         }
 
-        if (_kind == "EventLog")
+        if (_kind == SourceKinds.EventLog)
         {
             copy.EventLog.Machine = _machine.Text.Trim();
             copy.EventLog.Channel = _channel.Text.Trim();
             copy.EventLog.InitialLookbackHours = (int)_lookbackEvents.Value;
             // A local machine never keeps a remote user, so the user is blanked and the branch
             // below clears any saved password with it.
-            copy.EventLog.UserName = EventLogSource_IsLocal(copy.EventLog.Machine) ? "" : _user.Text.Trim();
+            copy.EventLog.UserName = EventLogSource.IsLocal(copy.EventLog.Machine) ? "" : _user.Text.Trim();
             // A blank password box keeps the saved encrypted password; only typed text replaces
             // it. Clearing the user is the one way to drop it.
             if (copy.EventLog.UserName.Length == 0) copy.EventLog.PasswordProtected = "";
             else if (_password.Text.Length > 0) copy.EventLog.PasswordProtected = _protector.Protect(_password.Text);
         }
-        else if (_kind != "SqlServer")
+        else if (_kind != SourceKinds.SqlServer)
         {
             // Split on both CR and LF with empty entries removed, so CRLF, LF or stray blank lines
             // all give one path per non-empty line.
@@ -384,6 +384,4 @@ internal sealed class SourceEditorDialog : Form
 
     /// <summary>The SQL Server panel, or null for other kinds. Internal: for tests.</summary>
     internal SqlServerEditorPanel? SqlPanel => _sql;
-
-    private static bool EventLogSource_IsLocal(string machine) => LogTrawler.Sources.EventLogSource.IsLocal(machine);
 }

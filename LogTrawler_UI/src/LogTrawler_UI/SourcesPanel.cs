@@ -52,9 +52,9 @@ internal sealed class SourcesPanel : UserControl
         _list.Columns.Add("Last error", 320);
 
         var addMenu = new ContextMenuStrip();
-        addMenu.Items.Add("Event Log...", null, (_, _) => AddWithDialog("EventLog"));
-        addMenu.Items.Add("Files...", null, (_, _) => AddWithDialog("FileShare"));
-        addMenu.Items.Add("SQL Server...", null, (_, _) => AddWithDialog("SqlServer"));
+        addMenu.Items.Add("Event Log...", null, (_, _) => AddWithDialog(SourceKinds.EventLog));
+        addMenu.Items.Add("Files...", null, (_, _) => AddWithDialog(SourceKinds.FileShare));
+        addMenu.Items.Add("SQL Server...", null, (_, _) => AddWithDialog(SourceKinds.SqlServer));
         _add.Click += (_, _) => addMenu.Show(_add, new Point(0, _add.Height));
         _edit.Click += (_, _) => EditWithDialog();
         _list.DoubleClick += (_, _) => EditWithDialog();
@@ -94,9 +94,9 @@ internal sealed class SourcesPanel : UserControl
 
     private static string KindText(string kind) => kind switch
     {
-        "EventLog" => "Event Log",
-        "FileShare" => "Files",
-        "SqlServer" => "SQL Server",
+        SourceKinds.EventLog => "Event Log",
+        SourceKinds.FileShare => "Files",
+        SourceKinds.SqlServer => "SQL Server",
         _ => kind,
     };
 
